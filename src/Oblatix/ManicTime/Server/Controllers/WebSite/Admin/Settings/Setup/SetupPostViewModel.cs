@@ -1,0 +1,20 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup;
+
+/// <summary>
+/// Form fields for the setup page. The Update flags mark whether the matching password was actually
+/// entered.
+/// </summary>
+public class SetupPostViewModel
+{
+	public string? ServerUrl { get; set; }
+	public string? DataFolderOption { get; set; }
+	public string? DataFolder { get; set; }
+	public string? LogOnAs { get; set; }
+	public string? ClientUsername { get; set; }
+	public string? ClientPassword { get; set; }
+	public bool UpdateClientPassword { get; set; }
+	public bool UpdatePassword { get; set; }
+	public bool LogOnAsFollowingMtAuth { get; set; }
+	public string? ClientUsernameMtAuth { get; set; }
+	public bool SendAsFollowingUser { get; set; }
+}

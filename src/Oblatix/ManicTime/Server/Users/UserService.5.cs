@@ -1,0 +1,263 @@
+using Oblatix.ManicTime.Server.Configuration;
+using Oblatix.ManicTime.Server.ExtensionMethods;
+using Oblatix.ManicTime.Server.RepositoryContext;
+using Oblatix.ManicTime.Server.UiHandlers.AuthenticationAndAuthorization;
+using Oblatix.ManicTime.Shared.Events;
+using Oblatix.ManicTime.Shared.Exceptions;
+using Oblatix.ManicTime.Shared.Http;
+using Oblatix.ManicTime.Shared.Http.Fetchable.Users;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.AspNetCore.DataProtection;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public partial class UserService : IUserService
+{
+  // ReSharper disable once PrivateFieldCanBeConvertedToLocalVariable
+  private readonly ILocker _db1Locker;
+  private readonly NotificationSender _notificationSender;
+  private readonly IUserDatabase _userDatabase;
+  private readonly IGlobalAppSettings _globalAppSettings;
+  // ReSharper disable once PrivateFieldCanBeConvertedToLocalVariable
+  private readonly IIpAddressRangeResolver _ipAddressRangeResolver;
+  private readonly ICultureProvider _cultureProvider;
+  private readonly StatisticsProvider _statisticsProvider;
+
+  public UserService(
+    ILocker db1Locker,
+    NotificationSender notificationSender,
+    IUserDatabase userDatabase,
+    IGlobalAppSettings globalAppSettings,
+    IIpAddressRangeResolver ipAddressRangeResolver,
+    ICultureProvider cultureProvider,
+    StatisticsProvider statisticsProvider
+  )
+  {
+    _db1Locker =
+      db1Locker.ThrowIfNull(
+        "Please provide db1 storage locker."
+      );
+
+    _notificationSender =
+      notificationSender.ThrowIfNull(
+        "Please provide notification sender."
+      );
+
+    _userDatabase =
+      userDatabase.ThrowIfNull(
+        "Please provide user database."
+      );
+
+    _globalAppSettings =
+      globalAppSettings.ThrowIfNull(
+        "Please provide global app settings."
+      );
+
+    _ipAddressRangeResolver =
+      ipAddressRangeResolver.ThrowIfNull(
+        "Please provide IP address resolver."
+      );
+
+    _cultureProvider =
+      cultureProvider.ThrowIfNull(
+        "Please provide culture provider."
+      );
+
+    _statisticsProvider =
+      statisticsProvider.ThrowIfNull(
+        "Please provide UI language resolver."
+      );
+  }
+
+  public async Task<ServerUser?> GetAsync(
+    IUserSource userSource,
+    CancellationToken cancellationToken
+  )
+  {
+    using (Profiler.Task(
+           nameof(UserService) + "." + nameof(GetAsync)
+         ))
+    {
+      var query =
+        UserDatabaseQuery.All.WithUserTypeAndKey(
+          userSource.UserType,
+          userSource.UserKey
+        );
+
+      var readUsers =
+        await _userDatabase.GetAsync(
+          query,
+          cancellationToken
+        ).ConfigureAwait(false);
+
+      // SingleOrDefault throws if more than one user matches the type and key, so the pair is
+      // expected to identify at most one user.
+      var user =
+        readUsers.SingleOrDefault();
+
+      return
+        user;
+    }
+  }
+
+  /// <summary>
+  /// Reads and creates under the db1 lock, so two concurrent first sign-ins for the same source and
+  /// key cannot both miss the lookup and each insert a user.
+  /// </summary>
+  public async Task<GetOrCreateUserResult> GetOrCreateAsync(
+    IUserSource userSource,
+    CancellationToken cancellationToken
+  )
+  {
+    using (Profiler.Task(
+           nameof(UserService) + "." + nameof(GetOrCreateAsync)
+         ))
+    using (await _db1Locker.LockAsync(cancellationToken).ConfigureAwait(false))
+    {
+      // This lookup must stay inside the lock; moving it before the lock reopens the window
+      // between the check and the insert.
+      var user =
+        await GetAsync(
+          userSource,
+          cancellationToken
+        ).ConfigureAwait(false);
+
+      if (user != null)
+        return
+          new GetOrCreateUserResult(
+            userSource.GetType(),
+            user,
+            created: false
+          );
+
+      // The source supplies the new user's details, and it is only asked for them when no user
+      // exists yet.
+      var details =
+        await
+        userSource.UserDetailsFactory(
+          _notificationSender,
+          cancellationToken
+        );
+
+      var createdUser =
+        await CreateAsync(
+          userSource.UserType,
+          userSource.UserKey.ThrowIfNull(),
+          details.Name,
+          details.Username,
+          details.Password,
+          details.IsDisabled,
+          details.Email,
+          details.PreferredChart,
+          user?.MessageTemplateId,
+          details.Summary,
+          details.PreferredGrouping,
+          details.PreferredTheme,
+          details.AllowedOperations,
+          details.AllowedReportsOperations,
+          cancellationToken
+        ).ConfigureAwait(false);
+
+      return
+        new GetOrCreateUserResult(
+          userSource.GetType(),
+          createdUser,
+          created: true
+        );
+    }
+  }
+
+  public async Task<ServerUser?> ForgetPasswordAsync(
+    ManicTimeUser manicTimeUser,
+    CancellationToken cancellationToken
+  )
+  {
+    using (Profiler.Task(
+           nameof(UserService) + "." + nameof(ForgetPasswordAsync)
+         ))
+    {
+      // A reset needs both the secret and its date; a null or empty secret, or a missing date, is
+      // rejected before any database access.
+      if (string.IsNullOrEmpty(manicTimeUser.PasswordResetSecret) ||
+          manicTimeUser.PasswordResetDate == null)
+      {
+        throw
+          new ArgumentException(
+            "ForgetPassword arguments are missing."
+          );
+      }
+
+      var serverUser =
+        (await _userDatabase.GetAsync(
+          UserDatabaseQuery.All.WithUserTypeAndKey(
+            manicTimeUser.UserType,
+            manicTimeUser.UserKey
+          ),
+          cancellationToken
+        ).ConfigureAwait(false)
+        ).SingleOrDefault();
+
+      // An unknown user, or one with any lock secret set, gets null back with nothing saved, so a
+      // locked account cannot start a password reset.
+      if (serverUser == null ||
+          !string.IsNullOrEmpty(serverUser.LockSecret))
+      {
+        return null;
+      }
+
+      // Only the encrypted form of the reset secret is handed to the user record and saved.
+      var forgottenPassword =
+        serverUser.ForgetPassword(
+          TripleDesCipher.Encrypt(manicTimeUser.PasswordResetSecret),
+          manicTimeUser.PasswordResetDate.Value
+        );
+
+      return
+        await
+        _userDatabase.SaveAsync(
+          forgottenPassword,
+          cancellationToken
+        ).ConfigureAwait(false);
+    }
+  }
+
+  public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>>
+    GetUsersAllowedOperations(
+      IEnumerable<ServerUser> users,
+      int currentUserId,
+      CancellationToken cancellationToken
+    )
+  {
+    // The settings snapshot and the licence check are read once and shared by every user in the
+    // batch, so all entries are computed against the same state.
+    var userAuthType =
+      _globalAppSettings.GetSnapshot().AuthenticationType();
+
+    var isBelowLicenseLimit =
+      await
+      IsUserCountBelowLicenseLimitAsync(
+        cancellationToken
+      ).ConfigureAwait(false);
+
+    var usersOperationBuilder =
+      new UsersAllowedOperationsBuilder(
+        allowedOperationsBuilder:
+        new UserAllowedOperationsBuilder(
+          authenticationType: userAuthType,
+          currentUserId: currentUserId,
+          canUsersBeManaged: isBelowLicenseLimit
+        )
+      );
+
+    // ToDictionary throws if the sequence holds two users with the same UserId. Example: users 3
+    // and 7 give a map with keys 3 and 7, each holding that user's operation set.
+    var usersAllowedOperationsMap =
+      users.ToDictionary(
+        a => a.UserId,
+        usersOperationBuilder.Build
+      );
+
+    return usersAllowedOperationsMap;
+  }
+}
