@@ -1,0 +1,8 @@
+using Newtonsoft.Json;
+
+namespace Oblatix.ManicTime.Shared;
+
+public static class ObjectJsonExtensions
+{
+    public static string ToJson(this object value) => JsonConvert.SerializeObject(value);
+}
