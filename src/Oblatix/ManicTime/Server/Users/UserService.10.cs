@@ -86,38 +86,6 @@ public partial class UserService : IUserService
         return await _userDatabase.SaveAsync(foundServerUser, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        using var profiler = Profiler.Task("UserService.UnlockUserAsync", null);
-        var manicTimeUser = (ManicTimeUser)user;
-
-        if (
-            string.IsNullOrEmpty(manicTimeUser.LockSecret) ||
-            string.IsNullOrEmpty(manicTimeUser.Password) ||
-            string.IsNullOrEmpty(manicTimeUser.Token) ||
-            string.IsNullOrEmpty(manicTimeUser.CookieSecret)
-        )
-        {
-            throw new ArgumentException("UnlockUser arguments are missing.");
-        }
-
-        var found = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None).ConfigureAwait(false);
-        var foundServerUser = found.SingleOrDefault();
-
-        if (foundServerUser?.LockSecret is null || !LockSecretMatches(TripleDesCipher.Decrypt(foundServerUser.LockSecret), manicTimeUser.LockSecret))
-        {
-            return null;
-        }
-
-        var password = _passwordHasher.HashPassword(manicTimeUser.Password);
-        var token = TripleDesCipher.Encrypt(manicTimeUser.Token);
-        var cookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
-
-        var serverUser = foundServerUser.Unlock(password, token, cookieSecret);
-
-        return await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
-    }
-
     private static bool LockSecretMatches(string? expected, string? actual)
     {
         if (expected is null || actual is null)

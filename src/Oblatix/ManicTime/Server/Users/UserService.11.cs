@@ -6,8 +6,6 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Contracts;
-using Oblatix.ManicTime.Shared.Credentials;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;

@@ -1,12 +1,8 @@
 using Oblatix.ManicTime.Configuration;
 using Oblatix.ManicTime.Server.Configuration;
 using Oblatix.ManicTime.Server.Host;
-using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Settings.User.LoadUsers;
-using Oblatix.ManicTime.Shared.Dialogs;
 using Oblatix.ManicTime.Shared.EntityFramework;
-using Oblatix.ManicTime.Shared.Exceptions;
 using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Rest;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -29,14 +25,6 @@ public partial class UserService : IUserService
         string password = null, string token = null,
         string cookieSecret = null, string lockSecret = null, string passwordResetSecret = null)
         => new ManicTimeUser(username, displayName, password, token, cookieSecret, lockSecret, passwordResetSecret);
-
-    /// <summary>
-    /// Passing null as the replacement user removes the stored password instead of setting a new
-    /// one.
-    /// </summary>
-    public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser,
-        CancellationToken cancellationToken)
-        => await UpdateUserPasswordAsync(manicTimeUser, null, cancellationToken).ConfigureAwait(false);
 
     public async Task<ServerUser> DeactivateAsync(ServerUser serverUser,
         CancellationToken cancellationToken)
@@ -241,7 +229,7 @@ public partial class UserService : IUserService
                     operations.Add(ServerUserOperation.DELETE);
                 }
 
-                return operations;
+                return (IReadOnlySet<ServerUserOperation>)operations;
             });
         // When the fast license check has no result, the user limit counts as 0. CREATE_INVITATION
         // is then offered only when there are no active users.
@@ -260,71 +248,6 @@ public partial class UserService : IUserService
         // A user missing from the result yields false rather than throwing.
         return allowedOperations.TryGetValue(user.Id, out IReadOnlySet<ServerUserOperation> operations) &&
                operations.Contains(serverUserOperation);
-    }
-
-    public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser,
-        CancellationToken cancellationToken)
-    {
-        // Only the reset secret is replaced. The existing password stays as it is until the reset
-        // is used.
-        ManicTimeUser manicTimeUserWithResetPassword = manicTimeUser.Overwrite(passwordResetSecret: GeneratePassword());
-        ServerUser serverUser = await UpdateUserPasswordAsync(
-            manicTimeUser,
-            manicTimeUserWithResetPassword,
-            cancellationToken).ConfigureAwait(false);
-
-        return serverUser;
-    }
-
-    public async Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        string password = GeneratePassword();
-        ServerUser serverUser = await UpdateUserPasswordAsync(
-                manicTimeUser,
-                manicTimeUser.Overwrite(password: password),
-                cancellationToken)
-            .ConfigureAwait(false);
-
-        // These flags are changed on the returned object after the update call has finished.
-        serverUser.PasswordResetDismissed = true;
-        serverUser.ValidPasswordResetSecret = string.Empty;
-
-        return serverUser;
-    }
-
-    public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
-    {
-        await using DatabaseContext databaseContext = _databaseContextFactory.Invoke();
-        // An unknown id gives null here, so the next line throws NullReferenceException.
-        ServerUser user = await databaseContext.ServerUsers.AsSingleQuery().SingleOrDefaultAsync(u => u.Id == userId, cancellationToken);
-        user.Email = email;
-        // The new address is marked verified directly, with no confirmation step.
-        user.EmailVerified = true;
-        await databaseContext.SaveChangesAsync(cancellationToken);
-    }
-
-    public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-    {
-        await using DatabaseContext databaseContext = _databaseContextFactory.Invoke();
-        // Only users returned by FilterUserList for password identities have their reset secret
-        // cleared. All of them are saved in one SaveChangesAsync call.
-        List<ServerUser> expiredPasswordResets = await FilterUserList(databaseContext.ServerUsers.AsSingleQuery(), IdentityType.Password).ToListAsync(cancellationToken);
-        foreach (ServerUser user in expiredPasswordResets)
-        {
-            user.ValidPasswordResetSecret = string.Empty;
-        }
-        await databaseContext.SaveChangesAsync(cancellationToken);
-    }
-
-    public async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken)
-    {
-        await using DatabaseContext databaseContext = _databaseContextFactory.Invoke();
-        // Single throws when no user has this id. A null mailError clears the stored error.
-        ServerUser currentUser =
-            await databaseContext.ServerUsers.AsSingleQuery().SingleAsync(su => su.Id == userId, cancellationToken);
-        currentUser.MailError = mailError;
-
-        await databaseContext.SaveChangesAsync(cancellationToken);
     }
 
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]

@@ -1,11 +1,6 @@
-using Oblatix.ManicTime.Server.Impersonalization.Abstractions;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Server.Utility;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.ProductivityAndCategories;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Query;
-using Oblatix.ManicTime.Shared.Serialization;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users;

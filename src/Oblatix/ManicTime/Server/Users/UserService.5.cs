@@ -3,9 +3,8 @@ using Oblatix.ManicTime.Server.ExtensionMethods;
 using Oblatix.ManicTime.Server.RepositoryContext;
 using Oblatix.ManicTime.Server.UiHandlers.AuthenticationAndAuthorization;
 using Oblatix.ManicTime.Shared.Events;
-using Oblatix.ManicTime.Shared.Exceptions;
 using Oblatix.ManicTime.Shared.Http;
-using Oblatix.ManicTime.Shared.Http.Fetchable.Users;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.AspNetCore.DataProtection;
@@ -15,60 +14,12 @@ namespace Oblatix.ManicTime.Server.Users;
 public partial class UserService : IUserService
 {
   // ReSharper disable once PrivateFieldCanBeConvertedToLocalVariable
-  private readonly ILocker _db1Locker;
-  private readonly NotificationSender _notificationSender;
-  private readonly IUserDatabase _userDatabase;
-  private readonly IGlobalAppSettings _globalAppSettings;
+  private readonly ILocker _db1Locker = db1Locker;
+  private readonly NotificationSender _notificationSender = notificationSender;
   // ReSharper disable once PrivateFieldCanBeConvertedToLocalVariable
-  private readonly IIpAddressRangeResolver _ipAddressRangeResolver;
-  private readonly ICultureProvider _cultureProvider;
-  private readonly StatisticsProvider _statisticsProvider;
-
-  public UserService(
-    ILocker db1Locker,
-    NotificationSender notificationSender,
-    IUserDatabase userDatabase,
-    IGlobalAppSettings globalAppSettings,
-    IIpAddressRangeResolver ipAddressRangeResolver,
-    ICultureProvider cultureProvider,
-    StatisticsProvider statisticsProvider
-  )
-  {
-    _db1Locker =
-      db1Locker.ThrowIfNull(
-        "Please provide db1 storage locker."
-      );
-
-    _notificationSender =
-      notificationSender.ThrowIfNull(
-        "Please provide notification sender."
-      );
-
-    _userDatabase =
-      userDatabase.ThrowIfNull(
-        "Please provide user database."
-      );
-
-    _globalAppSettings =
-      globalAppSettings.ThrowIfNull(
-        "Please provide global app settings."
-      );
-
-    _ipAddressRangeResolver =
-      ipAddressRangeResolver.ThrowIfNull(
-        "Please provide IP address resolver."
-      );
-
-    _cultureProvider =
-      cultureProvider.ThrowIfNull(
-        "Please provide culture provider."
-      );
-
-    _statisticsProvider =
-      statisticsProvider.ThrowIfNull(
-        "Please provide UI language resolver."
-      );
-  }
+  private readonly IIpAddressRangeResolver _ipAddressRangeResolver = ipAddressRangeResolver;
+  private readonly ICultureProvider _cultureProvider = cultureProvider;
+  private readonly StatisticsProvider _statisticsProvider = statisticsProvider;
 
   public async Task<ServerUser?> GetAsync(
     IUserSource userSource,

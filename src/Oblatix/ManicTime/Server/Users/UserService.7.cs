@@ -1,4 +1,3 @@
-using Oblatix.DomainCommon;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Shared;
@@ -7,8 +6,6 @@ using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.TimeProviders;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.AuthTokens;
-using Oblatix.ManicTime.Shared.Users.EnforcedSettings;
 using System;
 using System.Linq;
 using System.Threading;

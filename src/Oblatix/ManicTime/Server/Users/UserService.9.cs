@@ -2,18 +2,10 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Authentication.Logins;
-using Oblatix.ManicTime.Server.Authentication.ManicTimeLogin;
-using Oblatix.ManicTime.Server.Authentication.Security;
-using Oblatix.ManicTime.Server.Authentication.Tokens;
-using Oblatix.ManicTime.Server.Authentication.WindowsLogins;
-using Oblatix.ManicTime.Server.Mailing.Login;
-using Oblatix.ManicTime.Server.Mailing.Sending;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.AspNetCore.Http;
 
@@ -37,7 +29,7 @@ namespace Oblatix.ManicTime.Server.Users
 			{
 				string windowsUser;
 				if (_globalAppSettings.GetSnapshot().AuthenticationType() == "Windows")
-					windowsUser = _windowsUserFinder.Find(username);
+					windowsUser = _windowsUserFinder.Find(username)?.Username.Split('\\')[0];
 				else
 					windowsUser = null;
 

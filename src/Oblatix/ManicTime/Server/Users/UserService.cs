@@ -1,19 +1,23 @@
 using Autofac;
 using Oblatix.ManicTime.Server.CodeGenerators;
+using Oblatix.ManicTime.Server.Configuration;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Models;
 using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.RepositoryContext;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
-using Oblatix.ManicTime.Server.Projects;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.UiHandlers.AuthenticationAndAuthorization;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.EntityFramework;
+using Oblatix.ManicTime.Shared.Events;
+using Oblatix.ManicTime.Shared.Http;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Shared.Rules;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -43,6 +47,12 @@ public partial class UserService(
 	TagCombinationListDatabase tagCombinationListDatabase,
 	AnnualLeaveDatabase annualLeaveDatabase,
 	AssignmentUpdaterFactory assignmentUpdaterFactory,
+	Func<DatabaseContext> databaseContextFactory,
+	ILocker db1Locker,
+	NotificationSender notificationSender,
+	IIpAddressRangeResolver ipAddressRangeResolver,
+	ICultureProvider cultureProvider,
+	StatisticsProvider statisticsProvider,
 	TimeProvider timeProvider)
 	: IUserService
 {
@@ -431,25 +441,6 @@ public partial class UserService(
 		return new(createdUser, GetOrCreateUserResultType.UserCreated);
 	}
 
-	public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken) =>
-		userSource switch
-		{
-			ServerUser serverUser => serverUser,
-			ClientUser manicTimeUser => await _userDatabase.GetAsync(manicTimeUser.GetID(), cancellationToken),
-			_ => await _userDatabase.GetByUsernameAsync(userSource.Username, cancellationToken)
-		} ?? throw new InvalidOperationException("User does not exist in the database. You can create a new user with \"CreateAsync\" method.");
-
-	/// <summary>
-	/// The user returned here is the converted source after role assignment. No separate user
-	/// insert is made in this method.
-	/// </summary>
-	public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-	{
-		var serverUser = manicTimeUser.ToServerUser();
-		await _serverRoleDatabase.AssignUserToUnassignedMemberServerRoleAsync(serverUser, cancellationToken);
-		return serverUser;
-	}
-
 	public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
 	{
 		// A ServerUser without a tenant name falls back to the current tenant setting.
@@ -552,15 +543,5 @@ public partial class UserService(
 		var auditData = AuditData.Create(userModifierId, _timeProvider.GetUtcNow().UtcDateTime);
 
 		return await userDatabase.UpdateAsync(updatedUser, auditData.Modification, cancellationToken);
-	}
-
-	public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
-	{
-		// The user is given a member role first if they have none, before the primary team is
-		// stored.
-		await _serverRoleDatabase.AssignUserToUnassignedMemberServerRoleAsync(userId, cancellationToken);
-		await _userDatabase.SetPrimaryTeamAsync(userId, primaryTeamId, cancellationToken);
-		// The user is read back so the returned object reflects the stored primary team.
-		return (ServerUser)await _userDatabase.GetAsync(userId, cancellationToken);
 	}
 }
