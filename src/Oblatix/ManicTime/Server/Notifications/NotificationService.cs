@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using Microsoft.EntityFrameworkCore;
 using Oblatix.ManicTime.Shared.EntityFramework;
+using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Notifications;
@@ -31,14 +32,12 @@ public class EmailNotificationSettings
 }
 
 /// <summary>
-/// An e-mail address of a user.
+/// An e-mail address known to the server, with the vendor it belongs to.
 /// </summary>
 public class UserEmailAccount
 {
 	[Key]
 	public int Id { get; set; }
-
-	public int UserId { get; set; }
 
 	public string Email { get; set; }
 
@@ -75,7 +74,7 @@ public class NotificationService(Func<DatabaseContext> databaseContextFactory) :
 	public async Task<IEnumerable<ServerEmailAccountListItem>> GetEmailAccountListAsync(CancellationToken cancellationToken)
 	{
 		await using var context = databaseContextFactory();
-		return await context.EmailAccounts.ToListAsync(cancellationToken);
+		return await context.ServerEmailAccounts.ToListAsync(cancellationToken);
 	}
 
 	public async Task SaveEmailAccountAsync(ServerEmailAccountListItem account, CancellationToken cancellationToken)
@@ -128,32 +127,40 @@ public class NotificationService(Func<DatabaseContext> databaseContextFactory) :
 		await context.Notifications.Where(n => n.UserId == userId).ExecuteDeleteAsync(cancellationToken);
 	}
 
+	/// <summary>
+	/// Adds the address to the user's e-mail accounts and returns the new account's key.
+	/// </summary>
 	public async Task<int> AddEmailAccountAsync(int userId, string email, CancellationToken cancellationToken)
 	{
 		await using var context = databaseContextFactory();
-		var account = context.UserEmailAccounts.Add(new UserEmailAccount { UserId = userId, Email = email }).Entity;
+		var account = context.EmailAccounts.Add(new EmailAccountEntry { UserId = userId, Value = email }).Entity;
 		await context.SaveChangesAsync(cancellationToken);
-		return account.Id;
+		return account.Key;
 	}
 
 	/// <summary>
-	/// Gives the account the new address and returns the id of the user it belongs to.
+	/// Gives the user's e-mail account the new address and returns the id of that user.
 	/// </summary>
 	public async Task<int> UpdateEmailAddressAsync(int emailAccountId, string email, int userId, CancellationToken cancellationToken)
 	{
 		await using var context = databaseContextFactory();
-		await context.UserEmailAccounts.Where(a => a.Id == emailAccountId)
-			.ExecuteUpdateAsync(s => s.SetProperty(a => a.Email, email).SetProperty(a => a.UserId, userId), cancellationToken);
+		await context.EmailAccounts.Where(a => a.Key == emailAccountId && a.UserId == userId)
+			.ExecuteUpdateAsync(s => s.SetProperty(a => a.Value, email), cancellationToken);
 		return userId;
 	}
 
 	/// <summary>
-	/// Gives the user's e-mail accounts (or only the given one) the user's current address.
+	/// Sends the user's automatic notifications to the given account, or to their primary one.
 	/// </summary>
 	public async Task UpdateNotificationDetailsForAllTimelinesAsync(ServerUser user, int? emailAccountId, IEnumerable<ServerUser> userSources, CancellationToken cancellationToken)
 	{
 		await using var context = databaseContextFactory();
-		await context.UserEmailAccounts.Where(a => a.UserId == user.UserId && (emailAccountId == null || a.Id == emailAccountId))
-			.ExecuteUpdateAsync(s => s.SetProperty(a => a.Email, user.Email), cancellationToken);
+		emailAccountId ??= (await context.EmailAccounts.FirstOrDefaultAsync(a => a.UserId == user.UserId && a.IsPrimary, cancellationToken))?.Key;
+		var settings = await context.AutomaticNotificationsSettings.FindAsync([user.UserId], cancellationToken);
+		if (settings == null)
+			context.AutomaticNotificationsSettings.Add(new AutomaticNotificationsSettings { UserId = user.UserId, EmailAccountId = emailAccountId });
+		else
+			settings.EmailAccountId = emailAccountId;
+		await context.SaveChangesAsync(cancellationToken);
 	}
 }

@@ -22,7 +22,7 @@ public partial class DatabaseContext
 	public DbSet<TagCombinationList> TagCombinationLists { get; set; }
 	public DbSet<ProductivityAssignment> ProductivityAssignments { get; set; }
 	public DbSet<BlockTime> BlockTimes { get; set; }
-	public DbSet<ServerEmailAccountListItem> EmailAccounts { get; set; }
+	public DbSet<ServerEmailAccountListItem> ServerEmailAccounts { get; set; }
 	public DbSet<UserEmailAccount> UserEmailAccounts { get; set; }
 	public DbSet<Notification> Notifications { get; set; }
 	public DbSet<MultitenancyScope> MultitenancyScopes { get; set; }
