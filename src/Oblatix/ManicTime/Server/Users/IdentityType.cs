@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Users;
+
+/// <summary>How a user proves who they are.</summary>
+public enum IdentityType
+{
+	Undefined,
+	SystemUser,
+	Password
+}

@@ -1,0 +1,43 @@
+using System.Net.Mail;
+
+namespace Oblatix.ManicTime.Shared.Users;
+
+/// <summary>
+/// A local user as a request gives it: the user name (an email address) is the key, in lower case.
+/// </summary>
+public record ManicTimeUser(string Username, string DisplayName, string Password, string Token, string CookieSecret,
+	string LockSecret, string PasswordResetSecret) : IUserSource
+{
+	public string UserType => "ManicTime";
+	public string UserKey => Username?.ToLower();
+	public DomainUserSourceType SourceType => DomainUserSourceType.Local;
+	public DateTime? PasswordResetDate { get; init; }
+
+	public bool ValidateEmail() => MailAddress.TryCreate(Username, out _);
+
+	/// <summary>A copy with the given values; null keeps the current one.</summary>
+	public ManicTimeUser Overwrite(string password = null, string passwordResetSecret = null) =>
+		this with { Password = password ?? Password, PasswordResetSecret = passwordResetSecret ?? PasswordResetSecret };
+
+	public ServerUser ToServerUser() => ServerUser.CreateNew(UserType, UserKey, Username, DisplayName ?? Username);
+}
+
+/// <summary>A local user known to a client by id.</summary>
+public class ClientUser(int id, string username) : IUserSource
+{
+	public string UserType => "ManicTime";
+	public string UserKey => Username?.ToLower();
+	public string Username => username;
+	public DomainUserSourceType SourceType => DomainUserSourceType.Local;
+
+	public int GetID() => id;
+}
+
+/// <summary>A directory account known only by its user name, for lookups.</summary>
+public class UserSourceWithoutIDAndDisplayName(string username) : IUserSource
+{
+	public string UserType => "Windows";
+	public string UserKey => null;
+	public string Username => username;
+	public DomainUserSourceType SourceType => DomainUserSourceType.ExternalUserSource;
+}

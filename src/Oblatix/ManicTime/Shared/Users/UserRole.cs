@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.Users;
+
+public enum UserRole
+{
+	NotAdministrator,
+	LimitedAdministration,
+	FullAdministration
+}
