@@ -23,6 +23,7 @@ namespace Oblatix.ManicTime.Server.Users
         /// </summary>
         public string UserKey { get; }
         public string Username { get; }
+        public DomainUserSourceType SourceType => DomainUserSourceType.ExternalUserSource;
 
         /// <summary>
         /// Without a lookup delegate, GetUserDetailsAsync always returns null.

@@ -42,6 +42,33 @@ namespace Oblatix.ManicTime.Server.Users
         }
 
         [SupportedOSPlatform("windows")]
+        public (bool, IWindowsUser, string) TryGetUserInfo(ServerUser user) =>
+            (TryGetUserInfo(user, out var windowsUser, out var error), windowsUser, error);
+
+        /// <summary>
+        /// Looks the user name up in the domain; when it is not there, false and the reason.
+        /// </summary>
+        [SupportedOSPlatform("windows")]
+        public bool TryGetUserInfo(IUserSource user, out IWindowsUser windowsUser, out string error)
+        {
+            using var principalContext = new PrincipalContext(ContextType.Domain);
+            var userPrincipal = UserPrincipal.FindByIdentity(principalContext, user.Username);
+            windowsUser = userPrincipal == null
+                ? null
+                : new DirectoryUser(userPrincipal.DisplayName ?? userPrincipal.Name, userPrincipal.EmailAddress,
+                    userPrincipal.GivenName, userPrincipal.Surname);
+            error = windowsUser == null ? $"User \"{user.Username}\" not found in the domain." : null;
+            return windowsUser != null;
+        }
+
+        /// <summary>
+        /// Emails live on the user's row, which the rename has already given the new name; nothing
+        /// else here keeps them by user name.
+        /// </summary>
+        public Task UpdateEmailsToOtherUserInternalProfilesAsync(string username, string oldUsername, CancellationToken cancellationToken) =>
+            Task.CompletedTask;
+
+        [SupportedOSPlatform("windows")]
         public Task<UserDetails> GetUserDetailsAsync(string securityIdentifier, CancellationToken cancellationToken)
         {
             // The directory calls block, so they run on the thread pool.
