@@ -14,9 +14,9 @@ public class ServerEmailAccountListItem
 	[Key]
 	public int Id { get; set; }
 
-	public string Email { get; set; }
+	public string? Email { get; set; }
 
-	public string TenantDbName { get; set; }
+	public string? TenantDbName { get; set; }
 
 	public int VendorID { get; set; }
 
@@ -39,9 +39,9 @@ public class UserEmailAccount
 	[Key]
 	public int Id { get; set; }
 
-	public string Email { get; set; }
+	public string? Email { get; set; }
 
-	public string VendorName { get; set; }
+	public string? VendorName { get; set; }
 }
 
 public class Notification
@@ -51,7 +51,7 @@ public class Notification
 
 	public int UserId { get; set; }
 
-	public string Text { get; set; }
+	public string? Text { get; set; }
 }
 
 public interface IUserAccountService

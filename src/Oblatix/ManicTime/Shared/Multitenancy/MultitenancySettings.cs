@@ -33,7 +33,7 @@ public class MultitenancyScope
 	[Key]
 	public int Id { get; set; }
 
-	public string DbName { get; set; }
+	public string? DbName { get; set; }
 
 	public int VendorID { get; set; }
 }

@@ -10,7 +10,7 @@ public class ServerRole
 	[Key]
 	public int ID { get; set; }
 
-	public string Name { get; set; }
+	public string? Name { get; set; }
 }
 
 [PrimaryKey(nameof(ServerRoleId), nameof(UserId))]
