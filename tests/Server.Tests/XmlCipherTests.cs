@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Server.Tests;
 
-[Collection("Ciphers")]
+[Collection("Server")]
 public class XmlCipherTests
 {
     [Fact]

@@ -1,9 +1,64 @@
+using System.Diagnostics;
+using System.ServiceProcess;
+using Oblatix.ManicTime.Os;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Web.Logging;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.ConsoleWriting;
+using Oblatix.ManicTime.Shared.Logging;
+
 namespace Server.Shell
 {
     public static class Program
     {
         public static void Main(string[] args)
         {
+            var appTime = Stopwatch.StartNew();
+            var arguments = ServerStartupArguments.Parse(args);
+            if (arguments.JsonConsoleOutput)
+                ConsoleWriter.Output = new JsonSerializedConsoleWriterOutput();
+
+            // Relative settings values resolve against the program folder, as WebHostController does.
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(MainAssembly.Current.Location));
+
+            // The cipher key material is served from the deployment's own id file beside the settings.
+            LocalizedStrings.Load(Path.Combine(Path.GetDirectoryName(arguments.SettingsFilePath), "LocalizedStrings.json"));
+            try
+            {
+                KeyMaterialLoader.ApplyTripleDesKey();
+                KeyMaterialLoader.ApplyTripleDesIv();
+            }
+            catch (KeyNotFoundException e)
+            {
+                ConsoleWriter.Error("Cipher key material not supplied: " + e.Message);
+            }
+
+            var settings = new GlobalAppSettings(arguments.SettingsFilePath);
+            var fileLoggerWriter = new FileLoggerWriter(settings.GetSnapshot().LogsDir());
+            ApplicationLog.Initialize(fileLoggerWriter);
+            var controller = new WebHostController(settings, fileLoggerWriter, () => appTime.Elapsed)
+            {
+                StartupArguments = arguments
+            };
+
+            if (OperatingSystem.IsWindows() && !Environment.UserInteractive)
+            {
+                ServiceBase.Run(new WebHostService(controller));
+            }
+            else
+            {
+                using var stop = new CancellationTokenSource();
+                Console.CancelKeyPress += (_, e) =>
+                {
+                    e.Cancel = true;
+                    stop.Cancel();
+                };
+                controller.Start(stop.Token);
+                stop.Token.WaitHandle.WaitOne();
+                controller.Stop("Ctrl+C");
+            }
+
+            controller.Shutdown();
         }
     }
 }

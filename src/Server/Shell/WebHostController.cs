@@ -20,8 +20,6 @@ using Oblatix.ManicTime.Shared.Logging.LogEntries;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.StartupServices;
-using Oblatix.ManicTime.Shared.StartupServices.AutoStart;
-using Oblatix.ManicTime.Shared.StartupServices.WindowsShortcuts;
 using Oblatix.ManicTime.Shared.Storage;
 using Oblatix.ManicTime.Shared.SystemInformation;
 using Microsoft.Extensions.DependencyInjection;

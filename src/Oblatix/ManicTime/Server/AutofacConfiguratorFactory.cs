@@ -1,0 +1,67 @@
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.ActiveDirectory;
+using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.CodeGenerators;
+using Oblatix.ManicTime.Server.Configuration;
+using Oblatix.ManicTime.Server.Links;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.EntityFramework;
+using Oblatix.ManicTime.Shared.Screenshots;
+using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Storage;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.Extensions.Logging;
+using Server.Shell;
+
+namespace Oblatix.ManicTime.Server;
+
+public static class AutofacConfiguratorFactory
+{
+    public static AutofacConfigurator Create(GlobalAppSettings settings, ServerStartupArguments arguments) =>
+        new(settings, arguments);
+}
+
+/// <summary>
+/// The composition root: one container for the application; the web host's services live in a
+/// child scope of it.
+/// </summary>
+public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArguments arguments)
+{
+    public IServiceProvider Configure()
+    {
+        var builder = new ContainerBuilder();
+
+        // [host]
+        builder.RegisterInstance(settings).AsSelf().As<IGlobalAppSettings>();
+        builder.Register(_ => settings.GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+        builder.RegisterInstance(arguments);
+        builder.RegisterInstance(TimeProvider.System);
+        builder.RegisterInstance(new LoggerFactory([], new LoggerFilterOptions { MinLevel = LogLevel.Information }))
+            .As<ILoggerFactory>();
+        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>));
+        builder.RegisterType<WebHost>().As<global::Server.Shell.IWebHost>().SingleInstance();
+        builder.RegisterType<FileXmlRepository>().SingleInstance();
+        builder.RegisterType<UrlHelper>().InstancePerLifetimeScope();
+        builder.RegisterModule<LinksModule>();
+        builder.RegisterActiveDirectory();
+        builder.RegisterType<AuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>().InstancePerLifetimeScope();
+        builder.RegisterType<UserAccessor>().As<IUserAccessor>().InstancePerLifetimeScope();
+        builder.RegisterType<PasswordHasher>().SingleInstance();
+        builder.RegisterType<TokenGenerator>().SingleInstance();
+        builder.RegisterType<DatabaseContext>();
+        builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+        builder.RegisterType<StartupServiceController>().SingleInstance();
+        // Start-up services run in this order: the schema first, then what uses it.
+        builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<FirstAdministratorStartupService>().As<IStartupService>().SingleInstance();
+
+        IContainer container = null;
+        builder.Register(_ => container).ExternallyOwned();
+        container = builder.Build();
+        return new AutofacServiceProvider(container);
+    }
+}

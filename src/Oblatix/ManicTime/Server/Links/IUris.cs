@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Links;
+
+public interface IUris;

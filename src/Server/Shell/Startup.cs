@@ -1,0 +1,55 @@
+using Autofac;
+using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.Logging;
+using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.Extensions.Options;
+
+namespace Server.Shell
+{
+    public class Startup(IContainer container)
+    {
+        private readonly IGlobalAppSettingsSnapshot _settings = container.Resolve<IGlobalAppSettingsSnapshot>();
+
+        public void ConfigureServices(IServiceCollection services)
+        {
+            services.AddControllers().AddNewtonsoftJson();
+            services.AddHttpContextAccessor();
+            services.AddAutofacKeyRepository(container);
+            // No connection string is configured, so no telemetry leaves the machine.
+            services.AddApplicationInsightsTelemetry();
+            services.AddSingleton(Options.Create(
+                _settings.Get<AppInsightsSamplingSettings>("AppInsightsSampling") ?? new AppInsightsSamplingSettings()));
+            services.AddAuthentication(ManicTimeAuthenticationModule.Scheme)
+                .AddScheme<AuthenticationSchemeOptions, ManicTimeAuthenticationModule>(ManicTimeAuthenticationModule.Scheme, null);
+            services.AddAuthorization();
+        }
+
+        public void Configure(IApplicationBuilder app, ILogger<RequestMatcher> logger)
+        {
+            var requestMatcher = RequestMatcher.Create(() => logger.IsEnabled(LogLevel.Debug),
+                _settings.Get<RequestLoggingSettings>("RequestLogging") ?? new RequestLoggingSettings(), logger);
+            app.Use(async (context, next) =>
+            {
+                if (requestMatcher.IsMatch(context))
+                    logger.LogDebug("{method} {path}", context.Request.Method, context.Request.Path);
+                try
+                {
+                    await next(context);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    context.Response.StatusCode = StatusCodes.Status403Forbidden;
+                }
+            });
+            app.ConfigureAppInsights();
+            app.UseRouting();
+            app.UseAuthentication();
+            app.UseUi();
+            app.UseAuthorization();
+            app.UseEndpoints(endpoints => endpoints.MapControllers());
+        }
+    }
+}
