@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Server.Tests;
 
+[Collection(TestHost.Collection)]
 public class ConsoleAndNdJsonTests
 {
     [Fact]

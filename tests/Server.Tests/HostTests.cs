@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Server.Tests;
 
-[Collection("Server")]
+[Collection(TestHost.Collection)]
 public class HostTests(TestHost host)
 {
     [Fact]

@@ -15,8 +15,11 @@ using Xunit;
 
 namespace Server.Tests;
 
-/// <summary>Test classes that start servers: [Collection("Server")], TestHost in the constructor.</summary>
-[CollectionDefinition("Server")]
+/// <summary>
+/// The one collection for tests that start a server or touch the program's static state (cipher
+/// keys, log writer, console): [Collection(TestHost.Collection)], TestHost in the constructor.
+/// </summary>
+[CollectionDefinition(TestHost.Collection)]
 public class ServerCollection : ICollectionFixture<TestHost>;
 
 /// <summary>
@@ -25,6 +28,7 @@ public class ServerCollection : ICollectionFixture<TestHost>;
 /// </summary>
 public sealed class TestHost : IDisposable
 {
+    public const string Collection = "Ciphers";
     public const string AdminName = "admin";
     public string AdminPassword { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
     public string Dir { get; } = Directory.CreateTempSubdirectory("server-tests").FullName;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Server.Tests;
 
-[Collection("Server")]
+[Collection("Ciphers")]
 public class XmlCipherTests
 {
     [Fact]
