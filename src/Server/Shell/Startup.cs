@@ -20,8 +20,7 @@ namespace Server.Shell
             services.AddAutofacKeyRepository(container);
             // No connection string is configured, so no telemetry leaves the machine.
             services.AddApplicationInsightsTelemetry();
-            services.AddSingleton(Options.Create(
-                _settings.Get<AppInsightsSamplingSettings>("AppInsightsSampling") ?? new AppInsightsSamplingSettings()));
+            services.AddSingleton(Options.Create(_settings.AppInsightsSampling()));
             services.AddAuthentication(ManicTimeAuthenticationModule.Scheme)
                 .AddScheme<AuthenticationSchemeOptions, ManicTimeAuthenticationModule>(ManicTimeAuthenticationModule.Scheme, null);
             services.AddAuthorization();
@@ -29,12 +28,12 @@ namespace Server.Shell
 
         public void Configure(IApplicationBuilder app, ILogger<RequestMatcher> logger)
         {
-            var requestMatcher = RequestMatcher.Create(() => logger.IsEnabled(LogLevel.Debug),
-                _settings.Get<RequestLoggingSettings>("RequestLogging") ?? new RequestLoggingSettings(), logger);
+            var requestMatcher = RequestMatcher.Create(() => logger.IsEnabled(LogLevel.Debug), _settings.RequestLogging(), logger);
             app.Use(async (context, next) =>
             {
+                // Requests the matcher selects for detailed logging are written to the log.
                 if (requestMatcher.IsMatch(context))
-                    logger.LogDebug("{method} {path}", context.Request.Method, context.Request.Path);
+                    logger.LogInformation("Request {method} {path}", context.Request.Method, context.Request.Path);
                 try
                 {
                     await next(context);

@@ -1,5 +1,4 @@
 using Oblatix.ManicTime.Server.CodeGenerators;
-using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.StartupServices;
@@ -8,7 +7,8 @@ using Oblatix.ManicTime.Shared.Users;
 namespace Oblatix.ManicTime.Server.Authentication.ManicTime;
 
 /// <summary>
-/// When no user exists, creates the first administrator with the user name and password that the
+/// When no user exists, creates the first administrator (the first user stored, so
+/// WebserverConstants.FirstAdminId) with the user name and password that the
 /// settings give ("FirstAdminUsername", "FirstAdminPassword").
 /// </summary>
 public class FirstAdministratorStartupService(
@@ -26,7 +26,6 @@ public class FirstAdministratorStartupService(
         var user = ServerUser.CreateNew("ManicTime", username.ToLower(), username, username)
             .ResetPasswordHard(passwordHasher.HashPassword(settings.Get<string>("FirstAdminPassword")),
                 tokenGenerator.Generate(), tokenGenerator.Generate());
-        user.ID = WebserverConstants.FirstAdminId;
         user.IsAdministrator = UserRole.FullAdministration;
         await userDatabase.SaveAsync(user, cancellationToken);
     }
