@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using Oblatix.ManicTime.Os;
 using Oblatix.ManicTime.Server;
@@ -47,12 +48,15 @@ namespace Server.Shell
             }
             else
             {
+                // Ctrl+C, or a termination request, stops the server in order.
                 using var stop = new CancellationTokenSource();
-                Console.CancelKeyPress += (_, e) =>
+                void OnSignal(PosixSignalContext context)
                 {
-                    e.Cancel = true;
+                    context.Cancel = true;
                     stop.Cancel();
-                };
+                }
+                using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnSignal);
+                using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnSignal);
                 controller.Start(stop.Token);
                 stop.Token.WaitHandle.WaitOne();
                 controller.Stop("Ctrl+C");

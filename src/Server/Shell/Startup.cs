@@ -21,8 +21,8 @@ namespace Server.Shell
             // No connection string is configured, so no telemetry leaves the machine.
             services.AddApplicationInsightsTelemetry();
             services.AddSingleton(Options.Create(_settings.AppInsightsSampling()));
-            services.AddAuthentication(ManicTimeAuthenticationModule.Scheme)
-                .AddScheme<AuthenticationSchemeOptions, ManicTimeAuthenticationModule>(ManicTimeAuthenticationModule.Scheme, null);
+            services.AddAuthentication(ManicTimeAuthenticationModule.SchemeName)
+                .AddScheme<AuthenticationSchemeOptions, ManicTimeAuthenticationModule>(ManicTimeAuthenticationModule.SchemeName, null);
             services.AddAuthorization();
         }
 

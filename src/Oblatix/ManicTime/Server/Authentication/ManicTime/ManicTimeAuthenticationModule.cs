@@ -20,11 +20,11 @@ public class ManicTimeAuthenticationModule(
     IUserDatabase userDatabase,
     PasswordHasher passwordHasher) : AuthenticationHandler<AuthenticationSchemeOptions>(options, loggerFactory, encoder)
 {
-    public const string Scheme = "Basic";
+    public const string SchemeName = "Basic";
 
     protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
     {
-        if (!AuthenticationHeaderValue.TryParse(Request.Headers.Authorization, out var header) || header.Scheme != Scheme)
+        if (!AuthenticationHeaderValue.TryParse(Request.Headers.Authorization, out var header) || header.Scheme != SchemeName)
             return AuthenticateResult.NoResult();
 
         var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(header.Parameter ?? "")).Split(':', 2);
@@ -37,13 +37,13 @@ public class ManicTimeAuthenticationModule(
             return AuthenticateResult.Fail("Invalid user name or password.");
 
         Context.Items[typeof(ServerUser)] = user;
-        var identity = new ClaimsIdentity([new Claim(ClaimTypes.Name, credentials[0])], Scheme);
-        return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Scheme));
+        var identity = new ClaimsIdentity([new Claim(ClaimTypes.Name, credentials[0])], SchemeName);
+        return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), SchemeName));
     }
 
     protected override Task HandleChallengeAsync(AuthenticationProperties properties)
     {
-        Response.Headers.WWWAuthenticate = Scheme;
+        Response.Headers.WWWAuthenticate = SchemeName;
         return base.HandleChallengeAsync(properties);
     }
 }
