@@ -27,12 +27,14 @@ public class HostTests(TestHost host)
             Assert.True(Directory.Exists(Path.Combine(own.Dir, "Data")));
             Assert.True(Directory.Exists(Path.Combine(own.Dir, "Logs")));
             Assert.Equal(HttpStatusCode.NotFound, (await own.Client().GetAsync("/none")).StatusCode);
-            own.Dispose();
+            own.Controller.Stop("stop test");
             Assert.Contains(" stopped.", console.ToString());
+            Assert.Contains("Stopping server (stop test)", File.ReadAllText(Path.Combine(own.Dir, "Logs", "Server.log")));
             await Assert.ThrowsAsync<HttpRequestException>(() => own.Client().GetAsync("/none"));
         }
         finally
         {
+            own.Dispose();
             Console.SetOut(output);
             ApplicationLog.Initialize(host.Log);
         }
