@@ -13,6 +13,22 @@ using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Storage;
 using Oblatix.ManicTime.Shared.Users;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.RepositoryContext;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Teams;
+using Oblatix.ManicTime.Server.UiHandlers.AuthenticationAndAuthorization;
+using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Server.Users.Filtering;
+using Oblatix.ManicTime.Shared.Events;
+using Oblatix.ManicTime.Shared.Http;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
+using Oblatix.ManicTime.Shared.Teams;
 using Microsoft.Extensions.Logging;
 using Server.Shell;
 
@@ -58,6 +74,31 @@ public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArgume
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<FirstAdministratorStartupService>().As<IStartupService>().SingleInstance();
+
+        // [user-service]
+        builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>().InstancePerLifetimeScope();
+        builder.RegisterType<UserService>().AsSelf().As<IUserService>().InstancePerLifetimeScope();
+        builder.RegisterType<VisibleUsersChecker>().InstancePerLifetimeScope();
+        builder.RegisterType<TeamMembersChecker>().InstancePerLifetimeScope();
+        builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        builder.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFactory>().InstancePerLifetimeScope();
+        builder.RegisterType<CurrentHttpContextFactory>().As<ICurrentHttpContextFactory>().SingleInstance();
+        builder.RegisterType<ServerRoleDatabase>().SingleInstance();
+        builder.RegisterType<TeamDatabase>().SingleInstance();
+        builder.RegisterType<LeaveService>().SingleInstance();
+        builder.RegisterType<LeaveTypeDatabase>().SingleInstance();
+        builder.RegisterType<AnnualLeaveDatabase>().SingleInstance();
+        builder.RegisterType<TagCombinationListDatabase>().SingleInstance();
+        builder.RegisterType<AssignmentUpdaterFactory>().SingleInstance();
+        builder.RegisterType<NotificationService>().AsSelf().As<IUserAccountService>().As<IEmailAccountService>().SingleInstance();
+        builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+        builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+        builder.RegisterType<MultitenancyDatabase>().As<IMultitenancyDatabase>().SingleInstance();
+        builder.RegisterType<Locker>().As<ILocker>().SingleInstance();
+        builder.RegisterType<NotificationSender>().SingleInstance();
+        builder.RegisterType<IpAddressRangeResolver>().As<IIpAddressRangeResolver>().SingleInstance();
+        builder.RegisterType<CultureProvider>().As<ICultureProvider>().SingleInstance();
+        builder.RegisterType<StatisticsProvider>().SingleInstance();
 
         IContainer container = null;
         builder.Register(_ => container).ExternallyOwned();
