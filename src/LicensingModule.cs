@@ -6,5 +6,7 @@ internal class LicensingModule : Module
     {
         builder.RegisterType<FileLicenseProvider>().SingleInstance();
         builder.RegisterType<LicenseKeyResolver>().As<ILicenseDetailsFactory>().SingleInstance();
+        builder.RegisterType<LicenseStatusProvider>().SingleInstance();
+        builder.RegisterType<LicenseWriter>().SingleInstance();
     }
 }

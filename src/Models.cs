@@ -26,10 +26,10 @@ record LicenseKey(LicenseKind Kind, string Key, string Owner)
     public string Format()
     {
         if (Kind == LicenseKind.NoLicense)
-            return "NONE";
+            return "*";
 
         if (Kind == LicenseKind.Unrestricted && !string.IsNullOrEmpty(Key) && !string.IsNullOrEmpty(Owner))
-            return Key + ":" + Owner;
+            return Key + "/" + Owner;
 
         // An unrestricted key lacking either part formats as empty text.
         return string.Empty;
@@ -77,7 +77,7 @@ class LicenseStatusProvider
         if (licenseKey.Kind == LicenseKind.NoLicense)
             return ReportRequest.Default;
 
-        var details = parser.ParseLicenseProperties(licenseKey.Key, licenseKey.Owner);
+        var details = parser.GetLicenseStatus(licenseKey.Key, licenseKey.Owner);
         // A key the factory cannot read gives no status.
         if (details == null)
             return null;

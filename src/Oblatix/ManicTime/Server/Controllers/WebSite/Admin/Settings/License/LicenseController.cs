@@ -45,7 +45,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
 				return null;
 
 			// A trial reports only the seat count. Name, key and expiry are left null.
-			if (info.Kind.Kind == LicenseType.Trial)
+			if (info.Kind.Kind == LicenseKind.NoLicense)
 			{
 				return new LicenseViewModel()
 				{
@@ -83,7 +83,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
 			try
 			{
 				LicenseDetails? licenseInfo = _licenseDataProvider
-					.GetLicenseInfoData(licenseName?.Trim(), licenseKey?.Trim());
+					.GetLicenseStatus(licenseName?.Trim(), licenseKey?.Trim());
 
 				if (licenseInfo == null)
 					return LicenseCheckResult.InvalidLicenseKey;
