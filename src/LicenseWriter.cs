@@ -34,9 +34,9 @@ class LicenseWriter
     public async Task SetLicenseAsync(LicenseKey licenseKey, CancellationToken cancellationToken)
     {
         using var updater = await appSettings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(false);
-        var clientSettings = updater.GetClientSettings().DeserializeGlobal() ?? new ClientSettingsDto();
+        var clientSettings = updater.Get<ClientSettingsDto>("ClientSettings") ?? new ClientSettingsDto();
         clientSettings.Licensing = new ClientSettingsLicensingDto { License = licenseKey.Format() };
-        updater.SetClientSettings(clientSettings);
+        updater.Set("ClientSettings", clientSettings);
         await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 }
