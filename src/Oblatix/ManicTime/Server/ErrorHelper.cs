@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Timelines;
-using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server

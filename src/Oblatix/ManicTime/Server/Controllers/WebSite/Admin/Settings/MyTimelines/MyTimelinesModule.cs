@@ -1,4 +1,8 @@
 using Autofac;
+using Oblatix.ManicTime.Server.ServerTagging;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines
 {
@@ -10,6 +14,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimeline
 		protected override void Load(ContainerBuilder builder)
 		{
 			builder.RegisterType<MyTimelinesControllerService>().InstancePerLifetimeScope();
+			builder.RegisterType<TimelineService>().As<ITimelineService>().InstancePerLifetimeScope();
+			builder.RegisterType<ServerTagTimelineService>().InstancePerLifetimeScope();
+			builder.RegisterType<TagImportService>().InstancePerLifetimeScope();
+			builder.RegisterType<ErrorHelper>().InstancePerLifetimeScope();
+			// The locks must be shared by every request.
+			builder.RegisterType<TimelineLockService>().SingleInstance();
 		}
 	}
 }
