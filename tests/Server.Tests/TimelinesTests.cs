@@ -79,6 +79,24 @@ public class TimelinesTests
     }
 
     [Fact]
+    public async Task EmailAccountsAndNotificationSettings_AreTheUsersOwn()
+    {
+        await using TestHost host = await TestHost.StartAsync();
+        using ILifetimeScope scope = host.Services.GetRequiredService<ILifetimeScope>().BeginLifetimeScope();
+        await using (DatabaseContext db = scope.Resolve<Func<DatabaseContext>>()())
+        {
+            db.EmailAccounts.AddRange(new EmailAccountEntry { UserId = 7, Value = "a@x", IsPrimary = true }, new EmailAccountEntry { UserId = 8, Value = "b@x" });
+            db.AutomaticNotificationsSettings.Add(new AutomaticNotificationsSettings { UserId = 7, EmailAccountId = 1 });
+            await db.SaveChangesAsync();
+        }
+        var timelines = scope.Resolve<ITimelineService>();
+
+        Assert.Equal(["a@x"], timelines.GetEmailAccounts(7).Select(e => e.Value));
+        Assert.Equal(1, timelines.GetUserAutomaticNotificationsSettings(7).EmailAccountId);
+        Assert.Null(timelines.GetUserAutomaticNotificationsSettings(8).EmailAccountId);
+    }
+
+    [Fact]
     public async Task TimelineLock_GivesUpAfterTimeout_PerKey()
     {
         var locks = new TimelineLockService();

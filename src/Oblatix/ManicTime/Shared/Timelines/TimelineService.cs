@@ -28,7 +28,7 @@ public class TimelineService(Func<DatabaseContext> databaseContextFactory) : ITi
             .ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
         await databaseContext.Timelines.Where(t => t.TimelineKey == timelineKey)
             .ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
-        ApplicationLog.WriteInfo($"Timeline {timelineKey} deleted by user {deletedByUserId}: {reason}");
+        ApplicationLog.WriteInfo($"Timeline {timelineKey} deleted: {reason}" + (deletedByUserId == null ? "" : $" (user {deletedByUserId})"));
     }
 
     public IEnumerable<EmailAccountEntry> GetEmailAccounts(int userId)
