@@ -14,7 +14,10 @@ using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 using Xunit;
 
-public class TimelinesTests
+namespace Server.Tests;
+
+[Collection(TestHost.Collection)]
+public class TimelinesTests(TestHost host)
 {
     static Timeline NewTimeline(string key, int owner, string schema) => new()
     {
@@ -24,7 +27,7 @@ public class TimelinesTests
 
     static TimelineSegmentEntity Tag(string key, int hour, string tags) => new()
     {
-        IUserId = 7, TimelineKey = key, Tags = tags,
+        IUserId = 901, TimelineKey = key, Tags = tags,
         StartTime = new DateTime(2026, 1, 1, hour, 0, 0), EndTime = new DateTime(2026, 1, 1, hour + 1, 0, 0)
     };
 
@@ -39,10 +42,9 @@ public class TimelinesTests
     [Fact]
     public async Task Merge_ImportsTagsOverridingOverlapsThenDeletesSource_AndRefusesWhatItMust()
     {
-        await using TestHost host = await TestHost.StartAsync();
         using ILifetimeScope scope = host.Services.GetRequiredService<ILifetimeScope>().BeginLifetimeScope();
         await SaveAsync(scope,
-            [NewTimeline("src", 7, "Tags"), NewTimeline("srv", 7, ServerTagTimelineService.SchemaName), NewTimeline("other", 8, "Tags")],
+            [NewTimeline("src", 901, "Tags"), NewTimeline("srv", 901, ServerTagTimelineService.SchemaName), NewTimeline("other", 902, "Tags")],
             Tag("src", 9, "a"), Tag("srv", 9, "old"), Tag("srv", 12, "kept"));
         var service = scope.Resolve<MyTimelinesControllerService>();
 
@@ -59,13 +61,12 @@ public class TimelinesTests
         Assert.NotNull(await timelines.GetTimelineAsync("srv", default));
         await using DatabaseContext db = scope.Resolve<Func<DatabaseContext>>()();
         Assert.Equal(["srv:a", "srv:kept"],
-            db.TimelineSegments.OrderBy(s => s.StartTime).Select(s => s.TimelineKey + ":" + s.Tags).ToArray());
+            db.TimelineSegments.Where(s => s.IUserId == 901).OrderBy(s => s.StartTime).Select(s => s.TimelineKey + ":" + s.Tags).ToArray());
     }
 
     [Fact]
     public async Task TimelineErrorMessage_NamesTimelineOwnerDeviceAndSchema_OrFallsBackToKey()
     {
-        await using TestHost host = await TestHost.StartAsync();
         using ILifetimeScope scope = host.Services.GetRequiredService<ILifetimeScope>().BeginLifetimeScope();
         await SaveAsync(scope, [NewTimeline("k", WebserverConstants.FirstAdminId, "Apps")]);
         ServerUser owner = (await scope.Resolve<IUserDatabase>().GetUsersAsync(default, WebserverConstants.FirstAdminId)).Single();
@@ -81,19 +82,18 @@ public class TimelinesTests
     [Fact]
     public async Task EmailAccountsAndNotificationSettings_AreTheUsersOwn()
     {
-        await using TestHost host = await TestHost.StartAsync();
         using ILifetimeScope scope = host.Services.GetRequiredService<ILifetimeScope>().BeginLifetimeScope();
         await using (DatabaseContext db = scope.Resolve<Func<DatabaseContext>>()())
         {
-            db.EmailAccounts.AddRange(new EmailAccountEntry { UserId = 7, Value = "a@x", IsPrimary = true }, new EmailAccountEntry { UserId = 8, Value = "b@x" });
-            db.AutomaticNotificationsSettings.Add(new AutomaticNotificationsSettings { UserId = 7, EmailAccountId = 1 });
+            db.EmailAccounts.AddRange(new EmailAccountEntry { UserId = 901, Value = "a@x", IsPrimary = true }, new EmailAccountEntry { UserId = 902, Value = "b@x" });
+            db.AutomaticNotificationsSettings.Add(new AutomaticNotificationsSettings { UserId = 901, EmailAccountId = 1 });
             await db.SaveChangesAsync();
         }
         var timelines = scope.Resolve<ITimelineService>();
 
-        Assert.Equal(["a@x"], timelines.GetEmailAccounts(7).Select(e => e.Value));
-        Assert.Equal(1, timelines.GetUserAutomaticNotificationsSettings(7).EmailAccountId);
-        Assert.Null(timelines.GetUserAutomaticNotificationsSettings(8).EmailAccountId);
+        Assert.Equal(["a@x"], timelines.GetEmailAccounts(901).Select(e => e.Value));
+        Assert.Equal(1, timelines.GetUserAutomaticNotificationsSettings(901).EmailAccountId);
+        Assert.Null(timelines.GetUserAutomaticNotificationsSettings(902).EmailAccountId);
     }
 
     [Fact]
