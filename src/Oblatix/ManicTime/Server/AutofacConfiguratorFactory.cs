@@ -3,6 +3,7 @@ using Autofac.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.CodeGenerators;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Configuration;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Security;
@@ -58,6 +59,9 @@ public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArgume
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<FirstAdministratorStartupService>().As<IStartupService>().SingleInstance();
+
+        // [timelines]
+        builder.RegisterModule<MyTimelinesModule>();
 
         IContainer container = null;
         builder.Register(_ => container).ExternallyOwned();
