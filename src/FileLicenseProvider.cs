@@ -3,6 +3,8 @@ using System.ComponentModel.Design;
 using System.Diagnostics;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Extensions.Logging;
 
 /// <summary>
 /// Reading and making keys. No key material is loaded from any file, setting or argument and
@@ -10,10 +12,26 @@ using System.Security.Cryptography;
 /// </summary>
 internal partial class FileLicenseProvider
 {
+    /// <summary>
+    /// The key text is decrypted with the shared key into its payload; a signed key also needs the
+    /// loaded public key data. Neither is ever set here, so every key is refused (null).
+    /// </summary>
     internal LicenseRecord? GetLicenseFromKey(string? licenseKey, LicenseUsageMode usageMode, bool requireCorrectSignature, ref string? key)
     {
-        // Verifying a key needs the shared key and the public key, which are never set: refused.
-        return null;
+        if (string.IsNullOrWhiteSpace(licenseKey) || (requireCorrectSignature && CurrentLicenseData == null))
+            return null;
+
+        try
+        {
+            var payload = Encoding.UTF8.GetString(DecryptToBytes(licenseKey.Trim(), new CipherOptions()));
+            key = payload;
+            return new LicenseRecord(licenseKey, 0, payload);
+        }
+        catch (Exception e) when (e is ArgumentException or FormatException or CryptographicException)
+        {
+            logger.LogDebug(e, "Licence key refused");
+            return null;
+        }
     }
 
     internal LicenseRecord? GetLicenseFromKey(string? licenseKey, LicenseContext context, Type type)
