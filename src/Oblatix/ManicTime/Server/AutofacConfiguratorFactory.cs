@@ -52,7 +52,7 @@ public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArgume
         builder.RegisterType<UserAccessor>().As<IUserAccessor>().InstancePerLifetimeScope();
         builder.RegisterType<PasswordHasher>().SingleInstance();
         builder.RegisterType<TokenGenerator>().SingleInstance();
-        builder.RegisterType<DatabaseContext>();
+        builder.RegisterType<DatabaseContext>().ExternallyOwned();
         builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
         builder.RegisterType<StartupServiceController>().SingleInstance();
         // Start-up services run in this order: the schema first, then what uses it.
