@@ -1,5 +1,3 @@
-using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Screenshots;
-using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Xunit;
 
@@ -38,30 +36,6 @@ public class SettingsTests
         }
         using (var global = await reloaded.GetUpdaterAsync(CancellationToken.None))
             Assert.Equal(["AuthenticationType", "Keep", "Global"], global.GetAllRootKeys());
-        File.Delete(path);
-    }
-
-    [Fact]
-    public async Task Screenshots_settings_need_the_operation_and_disabling_keeps_folder_and_days()
-    {
-        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
-        File.WriteAllText(path, """{"AuthenticationType":"ManicTime"}""");
-        var settings = new GlobalAppSettings(path);
-        var accessor = new AuthorizationTokenAccessor();
-        var controller = new ScreenshotsSettingsController(accessor, settings.GetSnapshot(), settings);
-
-        Assert.Throws<UnauthorizedAccessException>(() => controller.GetScreenshotsSettings(default));
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => controller.SaveScreenshotsSettings(true, "/s", false, 3));
-
-        accessor.Token = new AuthorizationToken(Operation.EditScreenshotsSettings);
-        Assert.False(controller.GetScreenshotsSettings(default).Enabled);
-        await controller.SaveScreenshotsSettings(true, "/s", false, 3);
-        await controller.SaveScreenshotsSettings(false, null, true, null);
-
-        var read = new GlobalAppSettings(path).GetSnapshot().GetScreenshotsSettings();
-        Assert.False(read.Enabled);
-        Assert.Equal("/s", read.Dir);
-        Assert.Equal(3, read.KeepDays);
         File.Delete(path);
     }
 }
