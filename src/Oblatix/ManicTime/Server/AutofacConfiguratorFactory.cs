@@ -3,6 +3,7 @@ using Autofac.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.CodeGenerators;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Configuration;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Security;
@@ -67,13 +68,19 @@ public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArgume
         builder.RegisterType<UserAccessor>().As<IUserAccessor>().InstancePerLifetimeScope();
         builder.RegisterType<PasswordHasher>().SingleInstance();
         builder.RegisterType<TokenGenerator>().SingleInstance();
-        builder.RegisterType<DatabaseContext>();
+        builder.RegisterType<DatabaseContext>().ExternallyOwned();
         builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
         builder.RegisterType<StartupServiceController>().SingleInstance();
         // Start-up services run in this order: the schema first, then what uses it.
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<FirstAdministratorStartupService>().As<IStartupService>().SingleInstance();
+
+        // [timelines]
+        builder.RegisterModule<MyTimelinesModule>();
+
+        // [licensing]
+        builder.RegisterModule<LicensingModule>();
 
         // [user-service]
         builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>().InstancePerLifetimeScope();
