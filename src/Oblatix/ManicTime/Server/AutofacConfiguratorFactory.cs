@@ -83,7 +83,7 @@ public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArgume
         builder.RegisterModule<LicensingModule>();
 
         // [user-service]
-        builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>().InstancePerLifetimeScope();
+        builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>().InstancePerLifetimeScope().ExternallyOwned();
         builder.RegisterType<UserService>().AsSelf().As<IUserService>().InstancePerLifetimeScope();
         builder.RegisterType<VisibleUsersChecker>().InstancePerLifetimeScope();
         builder.RegisterType<TeamMembersChecker>().InstancePerLifetimeScope();
