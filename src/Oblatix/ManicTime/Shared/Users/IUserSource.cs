@@ -8,9 +8,6 @@ public interface IUserSource
 	string Username { get; }
 	DomainUserSourceType SourceType { get; }
 
-	/// <summary>A new, unsaved server user for this source.</summary>
-	ServerUser ToServerUser() => ServerUser.CreateNew(UserType, UserKey, Username, Username);
-
 	/// <summary>Null when the source has no details to give.</summary>
 	Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken) => Task.FromResult<UserDetails>(null);
 }

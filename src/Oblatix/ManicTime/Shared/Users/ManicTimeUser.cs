@@ -18,8 +18,6 @@ public record ManicTimeUser(string Username, string DisplayName, string Password
 	/// <summary>A copy with the given values; null keeps the current one.</summary>
 	public ManicTimeUser Overwrite(string password = null, string passwordResetSecret = null) =>
 		this with { Password = password ?? Password, PasswordResetSecret = passwordResetSecret ?? PasswordResetSecret };
-
-	public ServerUser ToServerUser() => ServerUser.CreateNew(UserType, UserKey, Username, DisplayName ?? Username);
 }
 
 /// <summary>A local user known to a client by id.</summary>

@@ -61,8 +61,6 @@ public class ServerUser : IUserSource, IService
 	/// <summary>The account name without the domain part.</summary>
 	public string GetSam() => Username[(Username.IndexOf('\\') + 1)..];
 
-	public ServerUser ToServerUser() => this;
-
 	public Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken) =>
 		Task.FromResult(new UserDetails(DisplayName, Email));
 
