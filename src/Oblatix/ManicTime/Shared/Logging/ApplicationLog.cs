@@ -27,7 +27,7 @@ public enum LogSeverity
     Debug = LogLevel.Debug
 }
 
-public static class ManicTimeLoggerExtensions
+public static class SeverityLoggerExtensions
 {
     public static void ManicTimeLog(this ILogger logger, LogSeverity severity, Exception exception, object category) =>
         logger.Log((LogLevel)severity, exception, "{Category}: {Message}", category, exception.Message);
