@@ -48,9 +48,11 @@ static class LicenseExtensions
         public ReportRequest GetLicense() => provider.GetLicenseStatus();
 
         /// <summary>
-        /// Without a licence status the limit counts as exceeded.
+        /// True when the status is a trial or a licence that has run out (LicenseKeyResolver sets
+        /// IsTrial from the expiry). Without a licence status it is false, the strict side: the
+        /// user service then lifts no user's licence lock.
         /// </summary>
-        public bool ExceedsSubscriptionLicenseLimit => provider.GetLicenseStatus() == null;
+        public bool ExceedsSubscriptionLicenseLimit => provider.GetLicenseStatus()?.Options.IsTrial == true;
     }
 
     extension(LicenseDetails details)

@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup;
 using Xunit;
 
@@ -50,5 +51,21 @@ public class AdminSettingsTests(TestHost host)
         Assert.Equal("attachment; filename=ManicTimeTrackerSettings.json", response.Content.Headers.ContentDisposition?.ToString());
         var file = JObject.Parse(await response.Content.ReadAsStringAsync());
         Assert.Equal((host.Url, "forbid"), ((string)file["server"]["url"], (string)file["_override"]));
+
+        using (var updater = await host.Settings.GetUpdaterForGlobalScopeAsync(default))
+        {
+            updater.Set("DeploymentContent", new DeploymentFileDto { Server = new ClientSettingsServerDto { Url = "http://tracker" } });
+            await updater.CommitAsync(default);
+        }
+        try
+        {
+            Assert.Equal("http://tracker", (string)JObject.Parse(await client.GetStringAsync("/ui-api/setup"))["server"]["url"]);
+        }
+        finally
+        {
+            using var updater = await host.Settings.GetUpdaterForGlobalScopeAsync(default);
+            updater.Delete("DeploymentContent");
+            await updater.CommitAsync(default);
+        }
     }
 }

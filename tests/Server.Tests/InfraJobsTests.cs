@@ -9,8 +9,8 @@ using Xunit;
 
 namespace Server.Tests;
 
-[Collection("Ciphers")]
-public class InfraJobsTests
+[Collection(TestHost.Collection)]
+public class InfraJobsTests(TestHost host)
 {
     [Fact]
     public void TripleDes_needs_key_material_from_the_deployment_file_then_round_trips()
@@ -66,6 +66,8 @@ public class InfraJobsTests
         ProfilerController.Stop(() => TimeSpan.FromSeconds(5));
         ApplicationLog.WriteInfo(new ApplicationStopLogEntry());
         ApplicationLog.WriteError(new InvalidOperationException("boom"));
+
+        ApplicationLog.Initialize(host.Log);
 
         var log = File.ReadAllText(Directory.GetFiles(dir).Single());
         Assert.Contains("Test.ProfiledTask x1", log);

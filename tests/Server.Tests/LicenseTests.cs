@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Net;
 using System.Net.Http.Json;
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License;
@@ -16,25 +17,36 @@ public class LicenseTests(TestHost host)
     public async Task Trial_needs_the_licence_constants_an_applied_key_is_stored_but_refused()
     {
         var admin = host.Client();
-        Assert.Equal("", await admin.GetStringAsync("/ui-api/license"));
+        var constants = (Dictionary<int, int>)typeof(ResourceData).GetField("Values", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        try
+        {
+            Assert.Equal("", await admin.GetStringAsync("/ui-api/license"));
 
-        (await admin.PostAsJsonAsync("/ui-api/license", new { licenseType = "trial" })).EnsureSuccessStatusCode();
-        var failed = await admin.GetAsync("/ui-api/license");
-        Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
-        Assert.DoesNotContain("quantity", await failed.Content.ReadAsStringAsync());
+            (await admin.PostAsJsonAsync("/ui-api/license", new { licenseType = "trial" })).EnsureSuccessStatusCode();
+            var failed = await admin.GetAsync("/ui-api/license");
+            Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+            Assert.DoesNotContain("quantity", await failed.Content.ReadAsStringAsync());
 
-        ResourceData.SetForTest(0, 0);
-        ResourceData.SetForTest(6, 7);
-        var trial = (await admin.GetFromJsonAsync<LicenseViewModel>("/ui-api/license"))!;
-        Assert.Equal(("trial", 7, null), (trial.LicenseType, trial.Quantity, trial.LicenseKey));
+            ResourceData.SetForTest(0, 0);
+            ResourceData.SetForTest(6, 7);
+            var trial = (await admin.GetFromJsonAsync<LicenseViewModel>("/ui-api/license"))!;
+            Assert.Equal(("trial", 7, null), (trial.LicenseType, trial.Quantity, trial.LicenseKey));
 
-        await admin.PostAsJsonAsync("/ui-api/license", new { licenseType = "other", licenseName = "Acme", licenseKey = "ABCD" });
-        Assert.Contains("\"trial\"", await admin.GetStringAsync("/ui-api/license"));
+            await admin.PostAsJsonAsync("/ui-api/license", new { licenseType = "other", licenseName = "Acme", licenseKey = "ABCD" });
+            Assert.Contains("\"trial\"", await admin.GetStringAsync("/ui-api/license"));
 
-        await admin.PostAsJsonAsync("/ui-api/license", new { licenseType = "license", licenseName = " Acme ", licenseKey = "ABCD" });
-        var stored = host.Services.GetRequiredService<GlobalAppSettings>().GetSnapshot().GetClientSettings().DeserializeGlobal();
-        Assert.Equal("Acme/ABCD", stored.Licensing.License);
-        Assert.Equal("", await admin.GetStringAsync("/ui-api/license"));
+            await admin.PostAsJsonAsync("/ui-api/license", new { licenseType = "license", licenseName = " Acme ", licenseKey = "ABCD" });
+            var stored = host.Services.GetRequiredService<GlobalAppSettings>().GetSnapshot().GetClientSettings().DeserializeGlobal();
+            Assert.Equal("Acme/ABCD", stored.Licensing.License);
+            Assert.Equal("", await admin.GetStringAsync("/ui-api/license"));
+        }
+        finally
+        {
+            constants.Clear();
+            using var updater = await host.Settings.GetUpdaterForGlobalScopeAsync(default);
+            updater.Delete("ClientSettings");
+            await updater.CommitAsync(default);
+        }
     }
 
     [Fact]

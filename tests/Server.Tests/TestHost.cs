@@ -85,8 +85,7 @@ public sealed class TestHost : IDisposable
     {
         var user = ServerUser.CreateNew("ManicTime", name.ToLower(), name, name)
             .ResetPasswordHard(Services.GetRequiredService<PasswordHasher>().HashPassword(password), null, null);
-        if (lockSecret != null)
-            user = user.Lock(lockSecret);
+        user.LockSecret = lockSecret;
         return Services.GetRequiredService<IUserDatabase>().SaveAsync(user, default).Result;
     }
 

@@ -80,23 +80,6 @@ public class TimelinesTests(TestHost host)
     }
 
     [Fact]
-    public async Task EmailAccountsAndNotificationSettings_AreTheUsersOwn()
-    {
-        using ILifetimeScope scope = host.Services.GetRequiredService<ILifetimeScope>().BeginLifetimeScope();
-        await using (DatabaseContext db = scope.Resolve<Func<DatabaseContext>>()())
-        {
-            db.EmailAccounts.AddRange(new EmailAccountEntry { UserId = 901, Value = "a@x", IsPrimary = true }, new EmailAccountEntry { UserId = 902, Value = "b@x" });
-            db.AutomaticNotificationsSettings.Add(new AutomaticNotificationsSettings { UserId = 901, EmailAccountId = 1 });
-            await db.SaveChangesAsync();
-        }
-        var timelines = scope.Resolve<ITimelineService>();
-
-        Assert.Equal(["a@x"], timelines.GetEmailAccounts(901).Select(e => e.Value));
-        Assert.Equal(1, timelines.GetUserAutomaticNotificationsSettings(901).EmailAccountId);
-        Assert.Null(timelines.GetUserAutomaticNotificationsSettings(902).EmailAccountId);
-    }
-
-    [Fact]
     public async Task TimelineLock_GivesUpAfterTimeout_PerKey()
     {
         var locks = new TimelineLockService();

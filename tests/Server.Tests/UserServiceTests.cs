@@ -227,7 +227,7 @@ public class UserServiceTests : IDisposable
         Assert.True(hasher.VerifyPassword(hard.Password, "newer"));
         Assert.Equal("token", TripleDesCipher.Decrypt(hard.Token));
 
-        var locked = Add(u => u.Lock("secret"));
+        var locked = Add(u => { u.LockSecret = "secret"; return u; });
         Assert.Null(await Users.ForgetPasswordAsync(Source(locked.Username, resetSecret: "r") with { PasswordResetDate = DateTime.UtcNow }, default));
         await Assert.ThrowsAsync<ArgumentException>(() => Users.ForgetPasswordAsync(Source(user.Username), default));
     }
@@ -256,22 +256,26 @@ public class UserServiceTests : IDisposable
             await db.SaveChangesAsync();
         }
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => Users.UnlockUserAsync(user, default));
-        Assert.NotNull((await Db.GetAsync(user.Id, default)).LockedUntil);
+        // Without a licence status no lock is lifted.
+        Assert.NotNull((await Users.UnlockUserAsync(user, default)).LockedUntil);
 
-        SignIn(await Db.GetAsync(WebserverConstants.FirstAdminId, default));
-        Assert.Null((await Users.UnlockUserAsync(user, default)).LockedUntil);
-        Assert.Null((await Db.GetAsync(user.Id, default)).LockedUntil);
-        Assert.False(Context().BlockTimes.Any(b => b.UserId == user.Id));
-        Assert.Null((await Users.LockUserAsync(LockedUser(), default)).LockedUntil);
+        await WithSeats(1000, async () =>
+        {
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Users.UnlockUserAsync(user, default));
+            Assert.NotNull((await Db.GetAsync(user.Id, default)).LockedUntil);
 
-        await WithSeats(1000, async () => Assert.NotNull((await Users.UnlockUserAsync(LockedUser(), default)).LockedUntil));
+            SignIn(await Db.GetAsync(WebserverConstants.FirstAdminId, default));
+            Assert.Null((await Users.UnlockUserAsync(user, default)).LockedUntil);
+            Assert.Null((await Db.GetAsync(user.Id, default)).LockedUntil);
+            Assert.False(Context().BlockTimes.Any(b => b.UserId == user.Id));
+            Assert.Null((await Users.LockUserAsync(LockedUser(), default)).LockedUntil);
+        });
     }
 
     [Fact]
     public async Task Change_email_set_mail_error_and_primary_team()
     {
-        var user = Add(u => u.Lock("secret"));
+        var user = Add(u => { u.LockSecret = "secret"; return u; });
 
         await Users.ChangeUserEmailAsync(user.Id, "changed@example.com", default);
         await Users.SetMailErrorAsync(user.Id, "bounced", default);

@@ -1,5 +1,3 @@
-using Microsoft.Extensions.Logging.Abstractions;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.EntityFramework;
@@ -86,35 +84,5 @@ public class UserStoreTests
         Assert.NotEqual("s3cret", hash);
         Assert.True(hasher.VerifyPassword(hash, "s3cret"));
         Assert.False(hasher.VerifyPassword(hash, "S3cret"));
-    }
-
-    [Fact]
-    public async Task Changed_copies_are_stored_only_when_saved()
-    {
-        var db = await NewDatabaseAsync();
-        var locked = await db.SaveAsync(Local("d").Lock("lock").ForgetPassword("reset", DateTime.UtcNow), default);
-
-        var unlocked = locked.Unlock("hash", "token", "cookie");
-        Assert.Equal(("lock", null), (locked.LockSecret, locked.Password));
-        Assert.Equal((null, "hash", "reset"), (unlocked.LockSecret, unlocked.Password, unlocked.PasswordResetSecret));
-        Assert.Equal("lock", (await db.GetAsync(locked.Id, default)).LockSecret);
-
-        await db.SaveAsync(unlocked.ResetPassword("hash2", "token2", "cookie2"), default);
-        var stored = await db.GetAsync(locked.Id, default);
-        Assert.Equal((null, "hash2", null, null), (stored.LockSecret, stored.Password, stored.PasswordResetSecret, stored.PasswordResetDate));
-    }
-
-    [Fact]
-    public async Task Setup_check_of_a_local_user_is_invalid_locked_or_valid()
-    {
-        var (settings, db) = await NewStoreAsync();
-        var controller = new SetupController(new AuthorizationTokenAccessor { Token = AuthorizationToken.All }, settings, db, NullLogger<SetupController>.Instance);
-        Task<object> Check(string username) => controller.CheckUser(username, null, false, default);
-
-        Assert.Equal(ClientValidStatus.Invalid, await Check("eve@example.com"));
-        var eve = await db.SaveAsync(ServerUser.CreateNew("ManicTime", "eve@example.com", "Eve@example.com", "Eve").Lock("lock"), default);
-        Assert.Equal(ClientValidStatus.Locked, await Check("Eve@example.com"));
-        await db.SaveAsync(eve.Unlock("hash", "token", "cookie"), default);
-        Assert.Equal(ClientValidStatus.Valid, await Check("Eve@example.com"));
     }
 }

@@ -57,9 +57,16 @@ namespace Server.Shell
                 }
                 using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnSignal);
                 using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnSignal);
-                controller.Start(stop.Token);
-                stop.Token.WaitHandle.WaitOne();
-                controller.Stop("Ctrl+C");
+                try
+                {
+                    controller.Start(stop.Token);
+                    stop.Token.WaitHandle.WaitOne();
+                }
+                finally
+                {
+                    // A failed start still stops what did start and writes the stopped line.
+                    controller.Stop("Ctrl+C");
+                }
             }
 
             controller.Shutdown();

@@ -8,7 +8,7 @@ using Oblatix.ManicTime.Shared.Users;
 namespace Oblatix.ManicTime.Server.Users;
 
 /// <summary>
-/// The user an operation runs for, with their authorization and settings scope.
+/// The user an operation runs for; only the user's id is read from it.
 /// </summary>
 public class UserContext
 {
@@ -19,18 +19,9 @@ public class UserContext
 	public UserContext(ServerUser user, AuthorizationToken authorizationToken, SettingsScope settingsScope)
 	{
 		UserId = user.UserId;
-		User = user;
-		AuthorizationToken = authorizationToken;
-		SettingsScope = settingsScope;
 	}
 
 	public int UserId { get; init; }
-
-	public ServerUser User { get; }
-
-	public AuthorizationToken AuthorizationToken { get; } = AuthorizationToken.NotSet;
-
-	public SettingsScope SettingsScope { get; }
 }
 
 /// <summary>

@@ -58,7 +58,7 @@ public partial class UserService(
 {
 	public bool CanEditUsers => true;
 
-	readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
+	static readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
 	readonly IUserDatabase _userDatabase = userDatabase;
 	readonly ServerRoleDatabase _serverRoleDatabase = serverRoleDatabase;
 	readonly TeamDatabase _teamDatabase = teamDatabase;

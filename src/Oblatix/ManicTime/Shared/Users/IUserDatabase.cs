@@ -20,7 +20,6 @@ public interface IUserDatabase
 	/// <summary>The modification (who and when) is not stored: no column keeps it.</summary>
 	Task<ServerUser> UpdateAsync(ServerUser user, object modification, CancellationToken cancellationToken);
 	Task RenameUsernameAsync(string oldUsername, string newUsername, CancellationToken cancellationToken);
-	Task SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken);
 	/// <summary>Removes the user's row.</summary>
 	Task DeleteAsync(int userId, CancellationToken cancellationToken);
 }

@@ -14,10 +14,6 @@ public record ManicTimeUser(string Username, string DisplayName, string Password
 	public DateTime? PasswordResetDate { get; init; }
 
 	public bool ValidateEmail() => MailAddress.TryCreate(Username, out _);
-
-	/// <summary>A copy with the given values; null keeps the current one.</summary>
-	public ManicTimeUser Overwrite(string password = null, string passwordResetSecret = null) =>
-		this with { Password = password ?? Password, PasswordResetSecret = passwordResetSecret ?? PasswordResetSecret };
 }
 
 /// <summary>A local user known to a client by id.</summary>

@@ -22,7 +22,6 @@ public class ServerUser : IUserSource, IService
 	public string FirstName { get; set; }
 	public string LastName { get; set; }
 	public string Email { get; set; }
-	public bool EmailVerified { get; set; }
 	public int? EmailConfirmationAttempts { get; set; }
 	public bool Deleted { get; set; }
 	[NotMapped]
@@ -44,10 +43,7 @@ public class ServerUser : IUserSource, IService
 	/// <summary>Set while the account is locked.</summary>
 	public string LockSecret { get; set; }
 	public string PasswordResetSecret { get; set; }
-	[NotMapped]
-	public string ValidPasswordResetSecret { get => PasswordResetSecret; set => PasswordResetSecret = value; }
 	public DateTime? PasswordResetDate { get; set; }
-	public bool PasswordResetDismissed { get; set; }
 	public string MailError { get; set; }
 	public int? MessageTemplateId { get; set; }
 	public int? PrimaryTeamId { get; set; }
@@ -87,11 +83,6 @@ public class ServerUser : IUserSource, IService
 	/// <summary>A reset through the reset secret, which it uses up.</summary>
 	public ServerUser ResetPassword(string password, string token, string cookieSecret) =>
 		ResetPasswordHard(password, token, cookieSecret).RemoveResetPassword();
-
-	public ServerUser Unlock(string password, string token, string cookieSecret) =>
-		ResetPasswordHard(password, token, cookieSecret).Lock(null);
-
-	public ServerUser Lock(string lockSecret) => Copy(u => u.LockSecret = lockSecret);
 
 	public ServerUser ForgetPassword(string passwordResetSecret, DateTime passwordResetDate) =>
 		Copy(u => (u.PasswordResetSecret, u.PasswordResetDate) = (passwordResetSecret, passwordResetDate));

@@ -75,9 +75,6 @@ public class UserDatabase(Func<DatabaseContext> databaseContextFactory) : IUserD
 			.ExecuteUpdateAsync(s => s.SetProperty(u => u.Username, newUsername), cancellationToken);
 	}
 
-	public async Task SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken) =>
-		await SaveAsync((await GetAsync(userId, cancellationToken)).SetPrimaryTeamId(primaryTeamId), cancellationToken);
-
 	public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
 	{
 		await using var databaseContext = databaseContextFactory();

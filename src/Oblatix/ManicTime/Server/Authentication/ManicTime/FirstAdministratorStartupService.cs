@@ -19,7 +19,7 @@ public class FirstAdministratorStartupService(
 {
     public async Task StartAsync(CancellationToken cancellationToken)
     {
-        if ((await userDatabase.GetAsync(UserDatabaseQuery.All, cancellationToken)).Length > 0)
+        if ((await userDatabase.GetAllUsersAsync(cancellationToken)).Length > 0)
             return;
 
         var username = settings.Get<string>("FirstAdminUsername");

@@ -27,11 +27,14 @@ public class ManicTimeAuthenticationModule(
         if (!AuthenticationHeaderValue.TryParse(Request.Headers.Authorization, out var header) || header.Scheme != SchemeName)
             return AuthenticateResult.NoResult();
 
-        var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(header.Parameter ?? "")).Split(':', 2);
+        var decoded = new byte[(header.Parameter ?? "").Length];
+        if (!Convert.TryFromBase64String(header.Parameter ?? "", decoded, out var length))
+            return AuthenticateResult.Fail("Malformed credentials.");
+        var credentials = Encoding.UTF8.GetString(decoded, 0, length).Split(':', 2);
         var users = await userDatabase.GetAsync(
             UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", credentials[0].ToLower()), Context.RequestAborted);
         // A locked user cannot sign in.
-        var user = users.SingleOrDefault(u => u.LockSecret == null && credentials.Length == 2 &&
+        var user = users.SingleOrDefault(u => u.LockSecret == null && u.Password != null && credentials.Length == 2 &&
                                               passwordHasher.VerifyPassword(u.Password, credentials[1]));
         if (user == null)
             return AuthenticateResult.Fail("Invalid user name or password.");
