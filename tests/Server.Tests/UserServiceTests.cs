@@ -116,6 +116,12 @@ public class UserServiceTests : IDisposable
         Assert.Equal((name, true), (created.Username, created.Archived));
         Assert.Equal("lock", TripleDesCipher.Decrypt(created.LockSecret));
         await Assert.ThrowsAsync<ArgumentException>(() => Users.GetOrCreateUsersAsync([Source(NewName())], default));
+
+        var source = Source(NewName(), password: "pw");
+        var archived = (await Users.GetOrCreateAsync(source, default)).User;
+        Assert.True(archived.Archived);
+        var again = await Users.GetOrCreateAsync(source, default);
+        Assert.Equal((archived.Id, GetOrCreateUserResultType.UserAlreadyExist), (again.User.Id, again.ResultType));
     }
 
     [Fact]

@@ -30,8 +30,9 @@ public partial class UserService : IUserService
            nameof(UserService) + "." + nameof(GetAsync)
          ))
     {
+      // Archived users are existing users too: a get-or-create must find them, not make another.
       var query =
-        UserDatabaseQuery.All.WithUserTypeAndKey(
+        (UserDatabaseQuery.All with { IncludeArchived = true }).WithUserTypeAndKey(
           userSource.UserType,
           userSource.UserKey
         );
