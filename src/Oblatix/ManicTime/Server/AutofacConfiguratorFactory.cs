@@ -52,7 +52,7 @@ public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArgume
         var builder = new ContainerBuilder();
 
         // [host]
-        builder.RegisterInstance(settings).AsSelf().As<IGlobalAppSettings>();
+        builder.RegisterInstance(settings);
         builder.Register(_ => settings.GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
         builder.RegisterInstance(arguments);
         builder.RegisterInstance(TimeProvider.System);

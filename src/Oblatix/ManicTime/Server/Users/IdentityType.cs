@@ -4,6 +4,5 @@ namespace Oblatix.ManicTime.Server.Users;
 public enum IdentityType
 {
 	Undefined,
-	SystemUser,
-	Password
+	SystemUser
 }

@@ -14,7 +14,7 @@ namespace Oblatix.ManicTime.Shared.AppSettings;
 /// example a user's) under "Scopes", keyed "name/id". The file is read once; an updater edits a
 /// copy and its commit writes the file and makes the copy current.
 /// </summary>
-public class GlobalAppSettings : Oblatix.ManicTime.Server.Configuration.IGlobalAppSettings
+public class GlobalAppSettings
 {
     private const string ScopesKey = "Scopes";
     private readonly string _settingsFilePath;

@@ -16,17 +16,6 @@ public record ManicTimeUser(string Username, string DisplayName, string Password
 	public bool ValidateEmail() => MailAddress.TryCreate(Username, out _);
 }
 
-/// <summary>A local user known to a client by id.</summary>
-public class ClientUser(int id, string username) : IUserSource
-{
-	public string UserType => "ManicTime";
-	public string UserKey => Username?.ToLower();
-	public string Username => username;
-	public DomainUserSourceType SourceType => DomainUserSourceType.Local;
-
-	public int GetID() => id;
-}
-
 /// <summary>A directory account known only by its user name, for lookups.</summary>
 public class UserSourceWithoutIDAndDisplayName(string username) : IUserSource
 {

@@ -1,8 +1,0 @@
-using Oblatix.ManicTime.Shared.AppSettings;
-
-namespace Oblatix.ManicTime.Server.Configuration;
-
-public interface IGlobalAppSettings
-{
-    IGlobalAppSettingsSnapshot GetSnapshot();
-}
