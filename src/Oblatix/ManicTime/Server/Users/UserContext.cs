@@ -44,7 +44,7 @@ public static class GetOrCreateUserContext
 		var user = services.GetRequiredService<IUserAccessor>().User;
 		if (user == null)
 			return allowAnonymous ? new UserContext() : throw new InvalidOperationException("The request has no signed-in user.");
-		return new UserContext(user, services.GetRequiredService<IAuthorizationTokenAccessor>().Token, SettingsScopes.User(user.UserId));
+		return new UserContext { UserId = user.UserId };
 	}
 }
 
@@ -69,7 +69,7 @@ public interface IUserContextScopeFactory
 	IUserContextScope GetCurrentOrThrow();
 }
 
-public class UserContextScopeFactory(ILifetimeScope lifetimeScope, IUserAccessor userAccessor, IAuthorizationTokenAccessor authorizationTokenAccessor)
+public class UserContextScopeFactory(ILifetimeScope lifetimeScope, IUserAccessor userAccessor)
 	: IUserContextScopeFactory
 {
 	public IUserContextScope Create(UserContext userContext) =>
@@ -88,7 +88,7 @@ public class UserContextScopeFactory(ILifetimeScope lifetimeScope, IUserAccessor
 	public IUserContextScope GetCurrentOrThrow() =>
 		new UserContextScope(lifetimeScope, lifetimeScope.ResolveOptional<UserContext>()
 			?? (userAccessor.User is { } user
-				? new UserContext(user, authorizationTokenAccessor.Token, SettingsScopes.User(user.UserId))
+				? new UserContext { UserId = user.UserId }
 				: throw new InvalidOperationException("There is no current user context.")), ownsLifetimeScope: false);
 
 	sealed class UserContextScope(ILifetimeScope lifetimeScope, UserContext userContext, bool ownsLifetimeScope = true) : IUserContextScope
