@@ -9,9 +9,7 @@ namespace Server.Tests;
 
 public class UserStoreTests
 {
-    private static async Task<UserDatabase> NewDatabaseAsync() => (await NewStoreAsync()).Database;
-
-    private static async Task<(GlobalAppSettings Settings, UserDatabase Database)> NewStoreAsync()
+    private static async Task<UserDatabase> NewDatabaseAsync()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var settingsPath = Path.Combine(dir, "ServerSettings.json");
@@ -19,7 +17,7 @@ public class UserStoreTests
         var settings = new GlobalAppSettings(settingsPath);
         DatabaseContext Factory() => new(settings);
         await new StorageConfigurationStartupService(Factory).StartAsync(default);
-        return (settings, new UserDatabase(Factory));
+        return new UserDatabase(Factory);
     }
 
     private static ServerUser Local(string username) => ServerUser.CreateNew("ManicTime", username.ToLower(), username, username, username + "@example.com");
