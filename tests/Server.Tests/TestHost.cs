@@ -4,7 +4,10 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Web.Logging;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -38,6 +41,9 @@ public sealed class TestHost : IDisposable
     public WebHostController Controller { get; }
     /// <summary>The application container.</summary>
     public IServiceProvider Services { get; }
+    /// <summary>The web host's services, built by the program's Startup.</summary>
+    public IServiceProvider WebServices => ((IHost)typeof(WebHost).GetField("_host", BindingFlags.NonPublic | BindingFlags.Instance)!
+        .GetValue(Services.GetRequiredService<IWebHost>())!).Services;
 
     public TestHost()
     {
@@ -52,7 +58,9 @@ public sealed class TestHost : IDisposable
         File.Copy(Path.Combine(AppContext.BaseDirectory, "ServerSettings.json"), path);
         Settings = new GlobalAppSettings(path);
         Set(("DataDir", Path.Combine(Dir, "Data")), ("LogsDir", Path.Combine(Dir, "Logs")), ("Url", Url),
-            ("FirstAdminUsername", AdminName), ("FirstAdminPassword", AdminPassword));
+            ("FirstAdminUsername", AdminName), ("FirstAdminPassword", AdminPassword),
+            ("AppInsightsSampling", new AppInsightsSamplingSettings { Percentage = 0, ExcludedTypes = ["Request"],
+                ExcludedCategories = ["Microsoft"], ExcludedMinSeverityLevel = SeverityLevel.Warning }));
         Log = new FileLoggerWriter(Settings.GetSnapshot().LogsDir());
         ApplicationLog.Initialize(Log);
         Controller = new WebHostController(Settings, Log, () => TimeSpan.Zero);
@@ -62,7 +70,7 @@ public sealed class TestHost : IDisposable
     }
 
     /// <summary>Writes global settings to the settings file.</summary>
-    public void Set(params (string Key, string Value)[] values)
+    public void Set(params (string Key, object Value)[] values)
     {
         using var updater = Settings.GetUpdaterForGlobalScopeAsync(default).Result;
         foreach (var (key, value) in values)

@@ -18,8 +18,9 @@ namespace Server.Shell
             services.AddControllers().AddNewtonsoftJson();
             services.AddHttpContextAccessor();
             services.AddAutofacKeyRepository(container);
-            // No connection string is configured, so no telemetry leaves the machine.
-            services.AddApplicationInsightsTelemetry();
+            // No connection string is configured, so no telemetry leaves the machine. The package's
+            // adaptive sampling is off: ConfigureAppInsights samples by the settings.
+            services.AddApplicationInsightsTelemetry(options => options.EnableAdaptiveSampling = false);
             services.AddSingleton(Options.Create(_settings.AppInsightsSampling()));
             services.AddAuthentication(ManicTimeAuthenticationModule.SchemeName)
                 .AddScheme<AuthenticationSchemeOptions, ManicTimeAuthenticationModule>(ManicTimeAuthenticationModule.SchemeName, null);
