@@ -1,3 +1,4 @@
+using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using Autofac;
@@ -107,14 +108,21 @@ public class UserServiceTests : IDisposable
     {
         var existing = Add();
         var name = NewName();
+        var windowsName = "DOMAIN\\" + NewName();
+        var windowsUser = new WindowsUser("S-1-5-21-" + existing.Id, windowsName, (sid, _) => Task.FromResult(new UserDetails("Name " + sid, "w@example.com")));
 
-        var users = await Users.GetOrCreateUsersAsync([Source(existing.Username), Source(name, lockSecret: "lock"), Source("")], default);
+        var users = await Users.GetOrCreateUsersAsync([Source(existing.Username), Source(name, lockSecret: "lock"), Source(""), windowsUser], default);
 
-        Assert.Equal(2, users.Length);
+        Assert.Equal(3, users.Length);
         Assert.Equal(existing.Id, users[0].Id);
         var created = await Db.GetAsync(users[1].Id, default);
         Assert.Equal((name, true), (created.Username, created.Archived));
         Assert.Equal("lock", TripleDesCipher.Decrypt(created.LockSecret));
+        var createdWindows = await Db.GetAsync(users[2].Id, default);
+        Assert.Equal(("Windows", "S-1-5-21-" + existing.Id, windowsName, "Name S-1-5-21-" + existing.Id, "w@example.com", true),
+            (createdWindows.UserType, createdWindows.UserKey, createdWindows.Username, createdWindows.DisplayName, createdWindows.Email, createdWindows.Archived));
+        foreach (var user in users[1..])
+            Assert.Equal([ServerRoleDatabase.MemberRoleName], (await Get<ServerRoleDatabase>().GetServerRolesFromUserAsync(user.Id, default)).Select(r => r.Name));
         await Assert.ThrowsAsync<ArgumentException>(() => Users.GetOrCreateUsersAsync([Source(NewName())], default));
 
         var source = Source(NewName(), password: "pw");
@@ -252,10 +260,9 @@ public class UserServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Unlock_and_lock_lift_a_future_licence_lock_only_over_the_limit_and_for_a_current_user()
+    public async Task Unlock_lifts_a_future_licence_lock_only_over_the_limit_and_for_a_current_user()
     {
-        ServerUser LockedUser() => Add(u => u.withLockedUntil(DateTimeOffset.UtcNow.AddHours(1)));
-        var user = LockedUser();
+        var user = Add(u => u.withLockedUntil(DateTimeOffset.UtcNow.AddHours(1)));
         await using (var db = Context())
         {
             db.BlockTimes.Add(new BlockTime { UserId = user.Id });
@@ -274,8 +281,23 @@ public class UserServiceTests : IDisposable
             Assert.Null((await Users.UnlockUserAsync(user, default)).LockedUntil);
             Assert.Null((await Db.GetAsync(user.Id, default)).LockedUntil);
             Assert.False(Context().BlockTimes.Any(b => b.UserId == user.Id));
-            Assert.Null((await Users.LockUserAsync(LockedUser(), default)).LockedUntil);
         });
+    }
+
+    [Fact]
+    public async Task Locking_stores_the_lock_secret_and_the_user_is_refused_at_sign_in()
+    {
+        var user = Add(u => u.withLockedUntil(DateTimeOffset.UtcNow.AddHours(1)));
+        using var client = host.Client(user.Username, "pw");
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ui-api/setup")).StatusCode);
+
+        var locked = await Users.LockUserAsync(Source(user.Username, lockSecret: "lock"), default);
+
+        Assert.Equal("lock", TripleDesCipher.Decrypt((await Db.GetAsync(user.Id, default)).LockSecret));
+        Assert.Equal(user.LockedUntil, locked.LockedUntil);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/ui-api/setup")).StatusCode);
+        Assert.Null(await Users.LockUserAsync(Source(NewName(), lockSecret: "lock"), default));
+        await Assert.ThrowsAsync<ArgumentException>(() => Users.LockUserAsync(Source(user.Username), default));
     }
 
     [Fact]

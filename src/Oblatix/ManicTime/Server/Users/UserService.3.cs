@@ -51,6 +51,15 @@ public partial class UserService : IUserService
         CancellationToken cancellationToken = default)
     {
         using var profilingTask = Profiler.Task("UserService.CreateUserAsync");
+        // A directory user is created from its source's own details, as GetOrCreateAsync does.
+        if (manicTimeUser is not ManicTimeUser)
+        {
+            var details = await manicTimeUser.UserDetailsFactory(_notificationSender, cancellationToken).ConfigureAwait(false);
+            return await CreateAsync(manicTimeUser.UserType, manicTimeUser.UserKey, details.Name, details.Username, details.Password,
+                details.IsDisabled, details.Email, details.PreferredChart, null, details.Summary, details.PreferredGrouping,
+                details.PreferredTheme, details.AllowedOperations, details.AllowedReportsOperations, cancellationToken).ConfigureAwait(false);
+        }
+
         var user = (ManicTimeUser) manicTimeUser;
 
         if (string.IsNullOrEmpty(user.LockSecret) || string.IsNullOrEmpty(user.Username) || !user.ValidateEmail())
@@ -69,7 +78,9 @@ public partial class UserService : IUserService
             userToCreate = userToCreate.Archive();
         }
 
-        return await _userDatabase.SaveAsync(userToCreate, cancellationToken).ConfigureAwait(false);
+        var createdUser = await _userDatabase.SaveAsync(userToCreate, cancellationToken).ConfigureAwait(false);
+        await _serverRoleDatabase.AssignUserToUnassignedMemberServerRoleAsync(createdUser, cancellationToken).ConfigureAwait(false);
+        return createdUser;
     }
 
     public async Task<ServerUser?> SetInActiveAsync(ServerUser serverUser,

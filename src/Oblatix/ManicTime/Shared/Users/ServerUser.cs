@@ -92,6 +92,9 @@ public class ServerUser : IUserSource, IService
 	/// <summary>Over the licence limit: kept, but left out of queries unless they ask for it.</summary>
 	public ServerUser Archive() => Copy(u => u.Archived = true);
 
+	/// <summary>Locked out of sign-in by the (encrypted) lock secret.</summary>
+	public ServerUser Lock(string lockSecret) => Copy(u => u.LockSecret = lockSecret);
+
 	public ServerUser Delete() => Copy(u => u.Deleted = true);
 
 	/// <summary>Marked deleted, with the time it happened.</summary>
