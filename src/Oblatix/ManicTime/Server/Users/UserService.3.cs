@@ -53,12 +53,7 @@ public partial class UserService : IUserService
         using var profilingTask = Profiler.Task("UserService.CreateUserAsync");
         // A directory user is created from its source's own details, as GetOrCreateAsync does.
         if (manicTimeUser is not ManicTimeUser)
-        {
-            var details = await manicTimeUser.UserDetailsFactory(_notificationSender, cancellationToken).ConfigureAwait(false);
-            return await CreateAsync(manicTimeUser.UserType, manicTimeUser.UserKey, details.Name, details.Username, details.Password,
-                details.IsDisabled, details.Email, details.PreferredChart, null, details.Summary, details.PreferredGrouping,
-                details.PreferredTheme, details.AllowedOperations, details.AllowedReportsOperations, cancellationToken).ConfigureAwait(false);
-        }
+            return await CreateFromDetailsAsync(manicTimeUser, manicTimeUser.UserKey, cancellationToken).ConfigureAwait(false);
 
         var user = (ManicTimeUser) manicTimeUser;
 

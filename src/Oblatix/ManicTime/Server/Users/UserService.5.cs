@@ -85,29 +85,10 @@ public partial class UserService : IUserService
 
       // The source supplies the new user's details, and it is only asked for them when no user
       // exists yet.
-      var details =
-        await
-        userSource.UserDetailsFactory(
-          _notificationSender,
-          cancellationToken
-        );
-
       var createdUser =
-        await CreateAsync(
-          userSource.UserType,
+        await CreateFromDetailsAsync(
+          userSource,
           userSource.UserKey.ThrowIfNull(),
-          details.Name,
-          details.Username,
-          details.Password,
-          details.IsDisabled,
-          details.Email,
-          details.PreferredChart,
-          user?.MessageTemplateId,
-          details.Summary,
-          details.PreferredGrouping,
-          details.PreferredTheme,
-          details.AllowedOperations,
-          details.AllowedReportsOperations,
           cancellationToken
         ).ConfigureAwait(false);
 
@@ -118,6 +99,42 @@ public partial class UserService : IUserService
           created: true
         );
     }
+  }
+
+  /// <summary>
+  /// Saves a new user from the source's own details, the way CreateAsync does.
+  /// </summary>
+  async Task<ServerUser> CreateFromDetailsAsync(
+    IUserSource userSource,
+    string? userKey,
+    CancellationToken cancellationToken
+  )
+  {
+    var details =
+      await
+      userSource.UserDetailsFactory(
+        _notificationSender,
+        cancellationToken
+      );
+
+    return
+      await CreateAsync(
+        userSource.UserType,
+        userKey,
+        details.Name,
+        details.Username,
+        details.Password,
+        details.IsDisabled,
+        details.Email,
+        details.PreferredChart,
+        null,
+        details.Summary,
+        details.PreferredGrouping,
+        details.PreferredTheme,
+        details.AllowedOperations,
+        details.AllowedReportsOperations,
+        cancellationToken
+      ).ConfigureAwait(false);
   }
 
   public async Task<ServerUser?> ForgetPasswordAsync(
