@@ -17,6 +17,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.EntityFramework;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
 using Xunit;
 using Op = Oblatix.ManicTime.Shared.Users.ServerUserOperation;
@@ -298,6 +299,61 @@ public class UserServiceTests : IDisposable
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/ui-api/setup")).StatusCode);
         Assert.Null(await Users.LockUserAsync(Source(NewName(), lockSecret: "lock"), default));
         await Assert.ThrowsAsync<ArgumentException>(() => Users.LockUserAsync(Source(user.Username), default));
+    }
+
+    /// <summary>A directory that finds every name as the one account, with the one e-mail.</summary>
+    sealed class FakeDirectory(string account, string email) : IWindowsUserFinder
+    {
+        public WindowsUser Find(string username) => new("S-1-5-21-7", account);
+        public WindowsUser FindBySecurityId(string securityIdentifier) => null;
+        public (bool, IWindowsUser, string) TryGetUserInfo(ServerUser user) => (true, new DirectoryUser(user.DisplayName, email, null, null), null);
+        public bool TryGetUserInfo(IUserSource user, out IWindowsUser windowsUser, out string error) => throw new NotSupportedException();
+        public Task UpdateEmailsToOtherUserInternalProfilesAsync(string username, string oldUsername, CancellationToken cancellationToken) => Task.CompletedTask;
+    }
+
+    ILifetimeScope WithDirectory(string account, string email) =>
+        scope.BeginLifetimeScope(b => b.RegisterInstance<IWindowsUserFinder>(new FakeDirectory(account, email)));
+
+    [Fact]
+    public async Task Duplicate_usernames_keep_the_first_user_of_the_directory_domain_and_rename_the_rest()
+    {
+        var name = NewName();
+        var named = new[] { "dom\\" + name, "DOM\\" + name, "DOM\\" + name.ToUpper() }.Select(n => Add(u => u.Update(n, n, n, null))).ToArray();
+        await using var directory = WithDirectory("DOM\\" + name, null);
+        await SetGlobal("AuthenticationType", "Windows");
+        try
+        {
+            await directory.Resolve<UserService>().RenameDuplicateUsernames(default);
+        }
+        finally
+        {
+            await SetGlobal("AuthenticationType", "ManicTime");
+        }
+
+        Assert.Equal([named[0].Username + "_old", named[1].Username, named[2].Username + "_old1"],
+            (await Db.GetUsersAsync(default, named.Select(u => u.Id).ToArray())).OrderBy(u => u.Id).Select(u => u.Username));
+    }
+
+    [Fact]
+    public async Task Directory_sync_adds_a_new_email_and_gives_it_to_the_users_notification_account()
+    {
+        var user = Add();
+        var email = NewName();
+        EmailAccountEntry primary;
+        await using (var db = Context())
+        {
+            primary = db.EmailAccounts.Add(new EmailAccountEntry { UserId = user.Id, Value = "old@example.com", IsPrimary = true }).Entity;
+            await db.SaveChangesAsync();
+            db.AutomaticNotificationsSettings.Add(new AutomaticNotificationsSettings { UserId = user.Id, EmailAccountId = primary.Key });
+            await db.SaveChangesAsync();
+        }
+        await using var directory = WithDirectory(null, email);
+
+        await directory.Resolve<UserService>().UpdateUserDetailsFromActiveDirectoryAsync([user], default);
+
+        await using var check = Context();
+        Assert.Equal([email, email], check.EmailAccounts.Where(a => a.UserId == user.Id).Select(a => a.Value));
+        Assert.Equal([user.Id], check.AutomaticNotificationsSettings.Where(s => s.EmailAccountId == primary.Key).Select(s => s.UserId));
     }
 
     [Fact]

@@ -139,14 +139,14 @@ public class NotificationService(Func<DatabaseContext> databaseContextFactory) :
 	}
 
 	/// <summary>
-	/// Gives the user's e-mail account the new address and returns the id of that user.
+	/// Gives the user's e-mail account the new address and returns the account's key.
 	/// </summary>
 	public async Task<int> UpdateEmailAddressAsync(int emailAccountId, string email, int userId, CancellationToken cancellationToken)
 	{
 		await using var context = databaseContextFactory();
 		await context.EmailAccounts.Where(a => a.Key == emailAccountId && a.UserId == userId)
 			.ExecuteUpdateAsync(s => s.SetProperty(a => a.Value, email), cancellationToken);
-		return userId;
+		return emailAccountId;
 	}
 
 	/// <summary>

@@ -184,12 +184,9 @@ public partial class UserService : IUserService
                         {
                             operations.Add(ServerUserOperation.EDIT_USER_DETAILS);
 
-                            // For a user who already has overtime, both REVOKE and GRANT end up in
-                            // the set.
                             if (su.Overtime)
                             {
                                 operations.Add(ServerUserOperation.REVOKE_OVERTIME);
-                                operations.Add(ServerUserOperation.GRANT_OVERTIME);
                             }
 
                             if (su.IsAdministrator == UserRole.NotAdministrator &&
@@ -253,7 +250,7 @@ public partial class UserService : IUserService
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
     {
-        WindowsIdentity identity = new(user.Username);
+        using WindowsIdentity identity = new(user.Username);
         using PrincipalContext principalContext = new(ContextType.Domain);
         // An identity that resolves to a group in the domain ends the method early.
         if (GroupPrincipal.FindByIdentity(principalContext, user.GetSam()) is not null)

@@ -36,7 +36,7 @@ namespace Oblatix.ManicTime.Server.Users
 				ServerUser activeUser;
 				if (windowsUser != null)
 				{
-					activeUser = usersWithSameName.SingleOrDefault(user => user.Domain == windowsUser);
+					activeUser = usersWithSameName.FirstOrDefault(user => user.Domain == windowsUser);
 					if (activeUser == null)
 						activeUser = usersWithSameName[0];
 				}

@@ -240,7 +240,7 @@ public partial class UserService(
 				if(userWithUpdatedEmail == null)
 				{
 					//Add new email and notification account if email is new
-					var userAddEmailAccountScope = _userContextScopeFactory.FromUserId(user.ID);
+					using var userAddEmailAccountScope = _userContextScopeFactory.FromUserId(user.ID);
 					var userAddEmailAccountService = userAddEmailAccountScope.LifetimeScope.Resolve<IUserAccountService>();
 					var notificationAddEmailAccountService = userAddEmailAccountScope.LifetimeScope.Resolve<NotificationService>();
 					var emailToAdd = windowsUser.Email;
@@ -278,12 +278,12 @@ public partial class UserService(
 							var allExternalUserSources = await _notificationService
 										.GetUserSourcesAsync(cancellationToken);
 
-							var addNotificationEmailAccountScope = _userContextScopeFactory.FromUserId(user.ID);
+							using var addNotificationEmailAccountScope = _userContextScopeFactory.FromUserId(user.ID);
 							var addEmailAccountService = addNotificationEmailAccountScope.LifetimeScope.Resolve<IUserAccountService>();
 							var addEmailAccountEmailAccountService = addNotificationEmailAccountScope.LifetimeScope.Resolve<IEmailAccountService>();
 							var newEmailAccountId = await addEmailAccountService.UpdateEmailAddressAsync(notificationEmailAccountId.Value, emailToAdd, user.ID, cancellationToken);
 
-							var savedUser = await _userDatabase.GetAsync(newEmailAccountId, cancellationToken);
+							var savedUser = await _userDatabase.GetAsync(user.ID, cancellationToken);
 
 							await addEmailAccountEmailAccountService.UpdateNotificationDetailsForAllTimelinesAsync(savedUser, notificationEmailAccountId.Value, allExternalUserSources, cancellationToken);
 						}
@@ -305,7 +305,7 @@ public partial class UserService(
 				var allExternalUserSourcesUpdatedUser = await _notificationService
 					.GetUserSourcesAsync(cancellationToken);
 
-				var updateDetailsAccountScope = _userContextScopeFactory.FromUserId(user.ID);
+				using var updateDetailsAccountScope = _userContextScopeFactory.FromUserId(user.ID);
 				var updateEmailAccountService = updateDetailsAccountScope.LifetimeScope.Resolve<IEmailAccountService>();
 
 				await updateEmailAccountService.UpdateNotificationDetailsForAllTimelinesAsync(userWithUpdatedEmail, null, allExternalUserSourcesUpdatedUser, cancellationToken);

@@ -92,7 +92,7 @@ namespace Oblatix.ManicTime.Server.Users
                         }
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (e is not OperationCanceledException)
                 {
                     ApplicationLog.WriteError(e);
                 }

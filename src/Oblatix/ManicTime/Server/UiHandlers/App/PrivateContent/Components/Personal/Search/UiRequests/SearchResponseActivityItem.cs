@@ -46,7 +46,7 @@ public record SearchResponseActivityItem(
                 activity.Name,
             activity.StartTime.ToString("s"),
             activity.EndTime.ToString("s"),
-            (activity.EndTime.DateTime - activity.StartTime.DateTime).TotalSeconds,
+            (activity.EndTime - activity.StartTime).TotalSeconds,
             (int) (activity.Group?.ReportGroupType ?? activity.GroupList.ReportGroupType),
             activity.Group?.Key ?? activity.GroupList.Key,
             GetColor(activity),
