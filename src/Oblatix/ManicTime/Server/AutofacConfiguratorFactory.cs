@@ -51,7 +51,6 @@ public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArgume
     {
         var builder = new ContainerBuilder();
 
-        // [host]
         builder.RegisterInstance(settings);
         builder.Register(_ => settings.GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
         builder.RegisterInstance(arguments);
@@ -76,13 +75,10 @@ public class AutofacConfigurator(GlobalAppSettings settings, ServerStartupArgume
         builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<FirstAdministratorStartupService>().As<IStartupService>().SingleInstance();
 
-        // [timelines]
         builder.RegisterModule<MyTimelinesModule>();
 
-        // [licensing]
         builder.RegisterModule<LicensingModule>();
 
-        // [user-service]
         builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>().InstancePerLifetimeScope().ExternallyOwned();
         builder.RegisterType<UserService>().AsSelf().As<IUserService>().InstancePerLifetimeScope();
         builder.RegisterType<VisibleUsersChecker>().InstancePerLifetimeScope();
