@@ -263,7 +263,7 @@ public class UserServiceTests : IDisposable
     [Fact]
     public async Task Unlock_lifts_a_future_licence_lock_only_over_the_limit_and_for_a_current_user()
     {
-        var user = Add(u => u.withLockedUntil(DateTimeOffset.UtcNow.AddHours(1)));
+        var user = Add(u => u.WithLockedUntil(DateTimeOffset.UtcNow.AddHours(1)));
         await using (var db = Context())
         {
             db.BlockTimes.Add(new BlockTime { UserId = user.Id });
@@ -288,7 +288,7 @@ public class UserServiceTests : IDisposable
     [Fact]
     public async Task Locking_stores_the_lock_secret_and_the_user_is_refused_at_sign_in()
     {
-        var user = Add(u => u.withLockedUntil(DateTimeOffset.UtcNow.AddHours(1)));
+        var user = Add(u => u.WithLockedUntil(DateTimeOffset.UtcNow.AddHours(1)));
         using var client = host.Client(user.Username, "pw");
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ui-api/setup")).StatusCode);
 

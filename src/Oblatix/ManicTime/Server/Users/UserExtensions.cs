@@ -5,7 +5,7 @@ public static class StringExtensions
 	/// <summary>
 	/// Marks a placeholder e-mail address, which is never taken as a user's address.
 	/// </summary>
-	public static string shortDescription = "@localhost";
+	public static string PlaceholderEmailDomain = "@localhost";
 }
 
 public static class DateTimeOffsetExtensions

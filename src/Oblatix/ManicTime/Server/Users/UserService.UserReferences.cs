@@ -26,7 +26,7 @@ namespace Oblatix.ManicTime.Server.Users
     {
         public async Task RemoveAllUserReferences(ServerUser user, CancellationToken cancellationToken)
         {
-            using var __removeAllUserReferencesProfilingScope = Profiler.Task(nameof(UserService) + "." + nameof(RemoveAllUserReferences));
+            using var profilingScope = Profiler.Task(nameof(UserService) + "." + nameof(RemoveAllUserReferences));
 
             // Only the calls inside this block run under the removed user's context and user
             // settings scope. Team, work-time, screenshot, settings and assignment cleanup below

@@ -232,7 +232,7 @@ public partial class UserService(
 				await _userDatabase.UpdateAsync(userFreshInstance, cancellationToken);
 			}
 
-			if (!string.IsNullOrWhiteSpace(windowsUser.Email) && !windowsUser.Email.Contains(StringExtensions.shortDescription))
+			if (!string.IsNullOrWhiteSpace(windowsUser.Email) && !windowsUser.Email.Contains(StringExtensions.PlaceholderEmailDomain))
 			{
 				// A null result means no stored user has this email yet, so it is added as a new
 				// email account.
@@ -485,7 +485,7 @@ public partial class UserService(
 
 		await UpdateFreeUserExceedingLicenseLimitWarningViewTimestampAsync(cancellationToken);
 
-		var updatedUser = serverUser.With(u => u.withLockedUntil(null));
+		var updatedUser = serverUser.With(u => u.WithLockedUntil(null));
 
 		// This throws if there is no current user context, and it runs before anything is saved.
 		var userModifierId = _userContextScopeFactory.GetCurrentOrThrow().UserContext.UserId;

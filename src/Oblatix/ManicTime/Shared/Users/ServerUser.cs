@@ -72,7 +72,7 @@ public class ServerUser : IUserSource, IService
 
 	public ServerUser With(Func<ServerUser, ServerUser> change) => change(this);
 
-	public ServerUser withLockedUntil(DateTimeOffset? lockedUntil) => Copy(u => u.LockedUntil = lockedUntil);
+	public ServerUser WithLockedUntil(DateTimeOffset? lockedUntil) => Copy(u => u.LockedUntil = lockedUntil);
 
 	public ServerUser Update(string username, string displayName, string userKey, string email) =>
 		Copy(u => (u.Username, u.DisplayName, u.UserKey, u.Email) = (username, displayName, userKey, email));
