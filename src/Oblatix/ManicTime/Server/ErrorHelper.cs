@@ -51,7 +51,7 @@ namespace Oblatix.ManicTime.Server
                 return Tuple.Create(
                     timelineKey,
                     owner == null ? "" : owner.DisplayName,
-                    timeline.GetDeviceDisplayName((TimelineEnvironment)null),
+                    timeline.GetDeviceDisplayName(null),
                     timeline.Schema.Type.Name);
             }
             catch (Exception ex)

@@ -45,11 +45,8 @@ public partial class UserService : IUserService
 
       // SingleOrDefault throws if more than one user matches the type and key, so the pair is
       // expected to identify at most one user.
-      var user =
-        readUsers.SingleOrDefault();
-
       return
-        user;
+        readUsers.SingleOrDefault();
     }
   }
 
@@ -221,12 +218,10 @@ public partial class UserService : IUserService
 
     // ToDictionary throws if the sequence holds two users with the same UserId. Example: users 3
     // and 7 give a map with keys 3 and 7, each holding that user's operation set.
-    var usersAllowedOperationsMap =
+    return
       users.ToDictionary(
         a => a.UserId,
         usersOperationBuilder.Build
       );
-
-    return usersAllowedOperationsMap;
   }
 }

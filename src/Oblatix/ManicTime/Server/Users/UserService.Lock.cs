@@ -26,10 +26,7 @@ namespace Oblatix.ManicTime.Server.Users
                 if (serverUser == null)
                     return null;
 
-                var x = serverUser.Lock(TripleDesCipher.Encrypt(manicTimeUser.LockSecret));
-                var y = await _userDatabase.SaveAsync(x, cancellationToken).ConfigureAwait(false);
-
-                return y;
+                return await _userDatabase.SaveAsync(serverUser.Lock(TripleDesCipher.Encrypt(manicTimeUser.LockSecret)), cancellationToken).ConfigureAwait(false);
             }
         }
     }

@@ -320,9 +320,8 @@ public partial class UserService(
 		var allDbUsers = await _userDatabase.GetAllAsync(cancellationToken);
 		// Each duplicate is treated as the target username that the domain-prefixed variants are
 		// renamed to.
-		foreach (var goodUserCastAnyway in await _userDatabase.GetDuplicateUsernamesAsync(cancellationToken))
+		foreach (var goodUser in await _userDatabase.GetDuplicateUsernamesAsync(cancellationToken))
 		{
-			var goodUser = (ServerUser)goodUserCastAnyway;
 			// Example: for target "jsmith" and a stored username "CORP\jsmith", the slice drops 1
 			// + 6 characters and leaves the prefix "CORP". Distinct stops one prefix being
 			// processed twice.

@@ -13,7 +13,7 @@ public interface IUserDatabase
 	Task<ServerUser> GetByEmailAsync(string email, CancellationToken cancellationToken);
 	Task<int?> GetUserIdByUsernameAsync(string username, CancellationToken cancellationToken);
 	/// <summary>The users whose user name another user has too, case ignored.</summary>
-	Task<IEnumerable<IUserSource>> GetDuplicateUsernamesAsync(CancellationToken cancellationToken);
+	Task<IEnumerable<ServerUser>> GetDuplicateUsernamesAsync(CancellationToken cancellationToken);
 	/// <summary>Adds a new user (Id 0) or overwrites the stored one; returns it with its Id.</summary>
 	Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken);
 	Task<ServerUser> UpdateAsync(ServerUser user, CancellationToken cancellationToken);

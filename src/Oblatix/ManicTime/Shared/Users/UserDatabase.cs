@@ -47,7 +47,7 @@ public class UserDatabase(Func<DatabaseContext> databaseContextFactory) : IUserD
 	public async Task<int?> GetUserIdByUsernameAsync(string username, CancellationToken cancellationToken) =>
 		(await GetByUsernameAsync(username, cancellationToken))?.Id;
 
-	public async Task<IEnumerable<IUserSource>> GetDuplicateUsernamesAsync(CancellationToken cancellationToken) =>
+	public async Task<IEnumerable<ServerUser>> GetDuplicateUsernamesAsync(CancellationToken cancellationToken) =>
 		(await GetAllUsersAsync(cancellationToken))
 			.Where(u => u.Username != null)
 			.GroupBy(u => u.Username, StringComparer.OrdinalIgnoreCase)

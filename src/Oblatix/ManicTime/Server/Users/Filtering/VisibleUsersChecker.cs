@@ -30,8 +30,7 @@ namespace Oblatix.ManicTime.Server.Users.Filtering
         /// </summary>
         public async Task<ServerUser[]> GetAllUsersVisibleToCurrentUserAsync(CancellationToken cancellationToken = default)
         {
-            var users = await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
-            return users;
+            return await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
