@@ -72,7 +72,7 @@ public partial class UserService : IUserService
         Dictionary<string, ServerUser[]> platformUserGroups = users
             .Where(su => !su.Deleted)
             .GroupBy(su => su.PlatformOrigin)
-            .ToDictionary(su => su.Key ?? "Local", spu => spu.ToArray());
+            .ToDictionary(su => su.Key ?? ManicTimeConstants.DefaultUserInformation.Name, spu => spu.ToArray());
 
         //get for each establishment an OvertimeDaysLimit from license
         Dictionary<string, int> overtimeDaysLimitDictionary = platformUserGroups.Keys
