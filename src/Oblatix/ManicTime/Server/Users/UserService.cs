@@ -381,11 +381,10 @@ public partial class UserService(
 		var userResults = await Task.WhenAll(userResultTasks);
 		// Only the three success result types are kept, so the returned array can be shorter than
 		// the input.
-		var users = userResults
+		return userResults
 			.Where(r => r.ResultType is GetOrCreateUserResultType.UserAlreadyExist or GetOrCreateUserResultType.UserCreated or GetOrCreateUserResultType.ActualUserAlreadyExist)
 			.Select(u => u.User)
 			.ToArray();
-		return users;
 
 		static bool IsNameAndSourceTypeNotEmpty(IUserSource userSource)
 			=> !string.IsNullOrEmpty(userSource.Username) && userSource.SourceType is not DomainUserSourceType.Empty;
