@@ -54,9 +54,9 @@ namespace Oblatix.ManicTime.Server.Users
                     await _userDatabase.SaveAsync(
                         user.Update(
                             windowsUser.Username,
-                            (userDetails != null ? userDetails.Name : null) ?? user.DisplayName,
+                            userDetails?.Name ?? user.DisplayName,
                             user.UserKey,
-                            (userDetails != null ? userDetails.Email : null) ?? user.Email), cancellationToken).ConfigureAwait(false);
+                            userDetails?.Email ?? user.Email), cancellationToken).ConfigureAwait(false);
                 }
             }
         }

@@ -22,8 +22,7 @@ public partial class UserService : IUserService
         // be found.
         var allUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, cancellationToken).ConfigureAwait(false);
 
-        // Deleted is compared to true, so a null flag is skipped.
-        foreach (var user in allUsers.Where(a => a.Deleted == true))
+        foreach (var user in allUsers.Where(a => a.Deleted))
         {
             await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
         }

@@ -41,7 +41,7 @@ public record SearchResponseActivityItem(
             activity.Timeline.TimelineKey,
             activity.GroupListId != null ?
                 TagUtil.GetTagCombinationDisplayName(activity.Name) :
-            string.IsNullOrEmpty(activity.Name) == true ?
+            string.IsNullOrEmpty(activity.Name) ?
                 activity.Group.Name :
                 activity.Name,
             activity.StartTime.ToString("s"),
